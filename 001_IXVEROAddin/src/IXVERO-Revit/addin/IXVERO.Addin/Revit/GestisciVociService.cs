@@ -1,0 +1,109 @@
+using Autodesk.Revit.DB;
+using IXVERO.Addin.ExtensibleStorage;
+using IXVERO.Addin.Views;
+using IXVERO.Core.Prezzario;
+
+namespace IXVERO.Addin.Revit;
+
+/// <summary>
+/// Editor multi-elemento di voci e quantita: una riga per
+/// (elemento selezionato × voce presente sul modello), salvataggio SOLO alla
+/// conferma con le regole per-voce vigenti. Vedi RACCOLTA_STORICA §3.2 (F13).
+/// </summary>
+public static class GestisciVociService
+{
+    public const string NessunaVoce =
+        "Nessuna voce di elenco prezzi assegnata sugli elementi selezionati.";
+    public const string Annullata = "Gestione voci annullata (nessuna modifica salvata).";
+
+    public static string Run(Document doc, IReadOnlyList<Element> elements, int variante)
+    {
+        VoceEpSchemaStorage.GetOrCreateSchema();
+        // F14: niente `Regole: Leggi` qui — migrazione lazy del record dal
+        // dataStorage (righe invariate fino al salvataggio esplicito).
+        RegoleQuantitaStorage.EnsureMigrated(doc);
+
+        var phases = SalPhasesStorage.Read(doc);   // fasi correnti (fonte unica)
+        var rows = new List<ManageRow>();
+        foreach (var el in elements)
+            foreach (var v in VoceEpSchemaStorage.ReadVociAsVoceEP(el)
+                         .Where(v => v.Variante == variante))
+            {
+                // F14: l'editor mostra/scrive le colonne SAL metriche = conteggio
+                // corrente (FASI EVOLUTIVE): riallineamento (L2).
+                while (v.SalPercentuali.Count < phases.Count)
+                    v.SalPercentuali.Add(0);
+                SalDates.PadTo(v.SalDate, phases.Count);   // F18: colonna fase-per-data
+                rows.Add(new ManageRow(el, v));
+            }
+
+        if (rows.Count == 0)
+            return NessunaVoce;
+
+        var window = new GestisciVociWindow(doc, rows, elements.Count, phases);
+        window.ShowDialog();   // modale (come i campionamenti)
+        if (!window.Saved)
+            return Annullata;
+
+        // Raggruppa le righe per elemento: le voci della variante corrente
+        // vengono sostituite, le voci delle ALTRE varianti conservate invariate.
+        var perElement = new Dictionary<int, (Element El, List<VoceEP> Voci)>();
+        foreach (var r in window.Rows)
+        {
+            var eid = (int)r.Element.Id.Value;
+            if (!perElement.TryGetValue(eid, out var slot))
+            {
+                slot = (r.Element, VoceEpSchemaStorage.ReadVociAsVoceEP(r.Element)
+                    .Where(v => v.Variante != variante).ToList());
+                perElement[eid] = slot;
+            }
+            if (!r.Deleted)
+                slot.Voci.Add(r.Voce);
+        }
+
+        // Categorie COINVOLTE: in fase di modifica, anche quelle ora SENZA
+        // voci (le righe sul <Modello> restano nel pool dopo lo storage e
+        // vengono esportate — tema verificato). Così possono ricevere regole.
+        // <Modello> come "categoria" e' un artefatto lato client, non una
+        // categoria Revit reale.
+        var categories = perElement.Values
+            .Where(e => e.El is not ProjectInfo)
+            .Select(e => e.El.Category)
+            .Where(c => c is not null)
+            .Distinct()
+            .ToList();
+
+        using var tx = new Transaction(doc, "Modifica voci di elenco prezzi");
+        tx.Start();
+        try
+        {
+            // Scritture Shared + backfill migrazione LEGGERA (quote+F8) nella
+            // stessa tx: idempotente, rifatto a OGNI salvataggio. Parametri di
+            // totale/fasi restano lazy dal campionamento (vedi EpRollupParameters).
+            EpRollupParameters.EnsureAll(doc, categories);
+            // F14-A: persiste le fasi solo se modificate nell'editor.
+            if (!window.SalPhases.SequenceEqual(phases))
+                SalPhasesStorage.Write(doc, window.SalPhases);
+            foreach (var group in perElement.Values)
+            {
+                VoceEpSchemaStorage.Write(group.El, group.Voci);
+                RollupParamsWriter.Update(doc, group.El, group.Voci);
+            }
+        }
+        catch (Exception ex)
+        {
+            tx.RollBack();
+            System.Windows.MessageBox.Show(
+                "Salvataggio fallito:\n\n" + ex.Message,
+                "Gestisci voci della selezione");
+            return "Errore durante il salvataggio: " + ex.Message;
+        }
+        tx.Commit();
+
+        // Elenco Lavori aperto -> ricalcolo (vale anche per <Multipli>).
+        ElencoLavorazioniWindow.Current?.MarkStale();
+
+        var deleted = window.Rows.Count(r => r.Deleted);
+        return $"OK — voci aggiornate su {perElement.Count} elemento/i ({deleted} eliminata/e).";
+    }
+}
