@@ -243,7 +243,7 @@ public static class ComputoXpweBuilder
             }
         }
 
-        return (rows, ComputoTotals.VoceQuantity(measured), skipped);
+        return (rows, ComputoTotals.VoceQuantity(new[] { measured }), skipped);
     }
 
     private static XElement BuildEpItem(int id, AssignmentInput v) => new(
