@@ -3,7 +3,6 @@ using IXVERO.Addin.Revit;
 using IXVERO.Core;
 using IXVERO.Core.Computo;
 using IXVERO.Core.Reporting;
-using IXVERO.Core.Verifiche.VociMancanti;
 using Autodesk.Revit.DB;
 
 namespace IXVERO.Addin.Reporting;

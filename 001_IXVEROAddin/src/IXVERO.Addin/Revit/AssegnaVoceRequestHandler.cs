@@ -7,6 +7,19 @@ using IXVERO.Core.Prezzario;
 
 namespace IXVERO.Addin.Revit;
 
+public enum AssegnaVoceRequestType
+{
+    ReadWbsTree = 0,
+    ReadCategorieTree = 1,
+    ReadCommonParams = 2,
+    Assign = 3,
+    ManageGeneriche = 4,
+    Varianti = 5,
+    ReadCustomPrices = 6,
+    SaveCustomPrice = 7,
+    ReadGruppi = 8
+}
+
 public class AssegnaVoceRequestHandler : IExternalEventHandler
 {
     public AssegnaVoceRequestType RequestType { get; set; }

@@ -53,7 +53,7 @@ namespace IXVERO.Addin.Views
                 ? "mai"
                 : lic.UltimoControllo.ToLocalTime().ToString("g", Italiano);
 
-            MotivoText.Text = stato.Modalita == ModalitaLicenza.ComputoOFF
+            MotivoText.Text = stato.Modalita == ModalitaLicenza.SolaLettura
                 ? stato.Motivo + " Restano disponibili solo i comandi che consultano ed esportano il computo."
                 : "";
         }

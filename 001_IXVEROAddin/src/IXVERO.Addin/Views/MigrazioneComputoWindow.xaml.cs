@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Windows;
 using Autodesk.Revit.DB;
 using IXVERO.Addin.Revit;
 using IXVERO.Core.Migrazione;
@@ -84,10 +85,10 @@ public partial class MigrazioneComputoWindow : Window
 
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"Elementi con voci nel sorgente: {r.Elements.Count}");
-        sb.AppendLine($"  migrati: {r.Count(MigrationOutcome.Migrated)} (di cui per ElementId, da verificare: {r.CountByElementId})");
-        if (r.Count(MigrationOutcome.Kept) > 0)
-            sb.AppendLine($"  con voci gia' presenti, mantenute: {r.Count(MigrationOutcome.Kept)}");
-        sb.AppendLine($"  non riassociati (non piu' presenti): {r.Count(MigrationOutcome.NotResolved)}, " +
+        sb.AppendLine($"  migrati: {r.Count(MigrationOutcome.Migrato)} (di cui per ElementId, da verificare: {r.CountByElementId})");
+        if (r.Count(MigrationOutcome.VociEsistentiMantenute) > 0)
+            sb.AppendLine($"  con voci gia' presenti, mantenute: {r.Count(MigrationOutcome.VociEsistentiMantenute)}");
+        sb.AppendLine($"  non riassociati (non piu' presenti): {r.Count(MigrationOutcome.NonRiassociato)}, " +
                       $"importo € {r.ImportoNonRiassociato.ToString("N2", it)}");
         sb.AppendLine($"Nuovi elementi senza voci nelle categorie computate: {r.NewElements.Count}");
         sb.AppendLine();

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using IXVERO.Addin.Revit;
 using IXVERO.Core.Navigazione;
@@ -176,7 +177,7 @@ public partial class NavigaVociWindow : Window
 
         _handler.EseguitoFilter = dlg.SelectedOption == "Tutte le voci eseguite"
             ? EseguitoFilterMode.AllExecuted
-            : EseguitoFilterMode.AnyExecuted;
+            : EseguitoFilterMode.PartiallyExecuted;
 
         StatusTextBlock.Text = "Isolamento in corso...";
         Raise(type);
@@ -187,19 +188,4 @@ public partial class NavigaVociWindow : Window
         StatusTextBlock.Text = "Ripristino in corso...";
         Raise(NavigaVociRequestType.RipristinaVista);
     }
-}
-
-/// <summary>
-/// Riga mostrata nella combo "Variante" del filtro: l'id interno (null = tutte) e il nome da mostrare.
-/// </summary>
-internal sealed class VarianteFilterItem
-{
-    public VarianteFilterItem(int? id, string label)
-    {
-        Id = id;
-        Label = label;
-    }
-
-    public int? Id { get; }
-    public string Label { get; }
 }

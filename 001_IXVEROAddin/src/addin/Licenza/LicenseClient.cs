@@ -15,9 +15,10 @@ namespace IXVERO.Addin.Licenza
     public static class LicenseClient
     {
         /// <summary>
-        /// Dove risponde il server.
+        /// Dove risponde il server: l'indirizzo del sito, o quello della variabile
+        /// d'ambiente `IXVERO_LICENZA_URL` se impostata (per esempio lo stand-in in `stubs/LicenseServer`).
         /// </summary>
-        public static string Indirizzo => IndirizzoSito;
+        public static string Indirizzo => Environment.GetEnvironmentVariable("IXVERO_LICENZA_URL") ?? IndirizzoSito;
 
         private const string IndirizzoSito = "https://licenze.example";
 
