@@ -1,0 +1,270 @@
+// Stand-in di Revit (stubs/): interfaccia di Revit (comandi, eventi esterni, ribbon, dialoghi, selezione).
+// Modello in memoria per l'ospite d'esempio e per i test, non l'API reale.
+using System.Windows.Media;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+
+    /// <summary>Evento esterno. Con <see cref="Application"/> impostata, Raise esegue subito il gestore
+    /// (in modo sincrono, le eccezioni risalgono); altrimenti l'evento resta in attesa fino a <see cref="RunPending"/>.</summary>
+    public class ExternalEvent : IDisposable
+    {
+        private static readonly List<ExternalEvent> _pending = new();
+        private readonly IExternalEventHandler _handler;
+        private bool _disposed;
+
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+
+        /// <summary>Hook: l'applicazione passata ai gestori (null = gli eventi restano in attesa).</summary>
+        public static UIApplication Application { get; set; }
+
+        public bool IsPending { get; private set; }
+
+        public static ExternalEvent Create(IExternalEventHandler handler) => new(handler ?? throw new ArgumentNullException(nameof(handler)));
+
+        public ExternalEventRequest Raise()
+        {
+            if (_disposed) return ExternalEventRequest.Denied;
+            if (Application is UIApplication app)
+            {
+                _handler.Execute(app);
+                return ExternalEventRequest.Accepted;
+            }
+            if (IsPending) return ExternalEventRequest.Pending;
+            IsPending = true;
+            lock (_pending) _pending.Add(this);
+            return ExternalEventRequest.Accepted;
+        }
+
+        /// <summary>Hook: esegue con <see cref="Application"/> gli eventi in attesa; ne restituisce il numero.</summary>
+        public static int RunPending()
+        {
+            var app = Application ?? throw new InvalidOperationException("ExternalEvent.Application non impostata.");
+            List<ExternalEvent> events;
+            lock (_pending) { events = _pending.ToList(); _pending.Clear(); }
+            events.ForEach(e => { e.IsPending = false; e._handler.Execute(app); });
+            return events.Count;
+        }
+
+        public void Dispose()
+        {
+            _disposed = true;
+            lock (_pending) _pending.Remove(this);
+        }
+    }
+
+    public class ExternalCommandData
+    {
+        /// <summary>Hook: dati del comando per l'applicazione indicata.</summary>
+        public ExternalCommandData(UIApplication application) { Application = application; }
+        public UIApplication Application { get; set; }
+    }
+
+    public class UIApplication
+    {
+        public UIApplication(ApplicationServices.Application revitApp) { Application = revitApp; }
+        /// <summary>Hook: applicazione del documento, con il documento attivo.</summary>
+        public UIApplication(Document document) : this(document.Application) { ActiveUIDocument = new UIDocument(document); }
+        /// <summary>Null se nessun documento e' attivo (hook: impostabile).</summary>
+        public UIDocument ActiveUIDocument { get; set; }
+        public ApplicationServices.Application Application { get; }
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { (Document, Selection) = (document, new Selection.Selection()); }
+        public Document Document { get; }
+        public Selection.Selection Selection { get; }
+        /// <summary>Hook: gli ultimi elementi mostrati con <see cref="ShowElements"/>.</summary>
+        public IReadOnlyCollection<ElementId> ShownElementIds { get; private set; } = new List<ElementId>();
+
+        /// <summary>ArgumentException (una Exceptions.ApplicationException) se l'insieme e' vuoto o ne manca qualcuno.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds is null || elementIds.Count == 0 || elementIds.Any(id => Document.GetElement(id) is null))
+                throw new Exceptions.ArgumentException("Nessun elemento da mostrare, o elementi assenti dal documento.");
+            ShownElementIds = elementIds.ToList();
+        }
+    }
+
+    /// <summary>Applicazione all'avvio: tab e pannelli del ribbon, evento di selezione.</summary>
+    public class UIControlledApplication
+    {
+        private readonly Dictionary<string, List<RibbonPanel>> _tabs = new();
+
+        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
+
+        /// <summary>Hook: i tab creati, in ordine.</summary>
+        public IReadOnlyList<string> RibbonTabs => _tabs.Keys.ToList();
+        /// <summary>Hook: quanti gestori sono iscritti a <see cref="SelectionChanged"/>.</summary>
+        public int SelectionChangedSubscribers => SelectionChanged?.GetInvocationList().Length ?? 0;
+
+        /// <summary>ArgumentException se il tab esiste gia'.</summary>
+        public void CreateRibbonTab(string tabName)
+        {
+            if (string.IsNullOrEmpty(tabName) || _tabs.ContainsKey(tabName))
+                throw new Exceptions.ArgumentException($"Il tab '{tabName}' esiste gia' o non ha nome.");
+            _tabs[tabName] = new List<RibbonPanel>();
+        }
+
+        /// <summary>Copia dei pannelli del tab; ArgumentException se il tab non esiste.</summary>
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => Panels(tabName).ToList();
+
+        /// <summary>ArgumentException se il tab non esiste o il pannello c'e' gia'.</summary>
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            var panels = Panels(tabName);
+            if (string.IsNullOrEmpty(panelName) || panels.Any(p => p.Name == panelName))
+                throw new Exceptions.ArgumentException($"Il pannello '{panelName}' esiste gia' nel tab '{tabName}'.");
+            panels.Add(new RibbonPanel(panelName));
+            return panels[^1];
+        }
+
+        /// <summary>Hook: solleva <see cref="SelectionChanged"/> come farebbe Revit.</summary>
+        public void RaiseSelectionChanged(Document document, IEnumerable<ElementId> selectedIds)
+            => SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document, new HashSet<ElementId>(selectedIds)));
+
+        private List<RibbonPanel> Panels(string tabName) => tabName is not null && _tabs.TryGetValue(tabName, out var panels)
+            ? panels : throw new Exceptions.ArgumentException($"Il tab '{tabName}' non esiste.");
+    }
+
+    public class RibbonPanel
+    {
+        private readonly List<RibbonItemData> _items = new();
+        internal RibbonPanel(string name) { Name = name; }
+        public string Name { get; }
+        /// <summary>Hook: gli elementi aggiunti, in ordine.</summary>
+        public IReadOnlyList<RibbonItemData> Items => _items;
+
+        /// <summary>ArgumentException se il nome e' gia' usato nel pannello.</summary>
+        public void AddItem(RibbonItemData itemData)
+        {
+            if (itemData is null || _items.Any(i => i.Name == itemData.Name))
+                throw new Exceptions.ArgumentException($"Elemento '{itemData?.Name}' nullo o gia' presente.");
+            _items.Add(itemData);
+        }
+    }
+
+    public abstract class RibbonItemData
+    {
+        private protected RibbonItemData(string name) { Name = name; }
+        public string Name { get; set; }
+        public string ToolTip { get; set; } = "";
+    }
+
+    /// <summary>Pulsante: testo, assembly e classe del comando (letti dall'ospite), icone WPF.</summary>
+    public class PushButtonData : RibbonItemData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
+        {
+            (Text, AssemblyName, ClassName) = (text, assemblyName, className);
+        }
+
+        public string Text { get; set; }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+        public ImageSource LargeImage { get; set; }
+        public ImageSource Image { get; set; }
+    }
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+
+    public enum TaskDialogResult
+    {
+        None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8,
+        CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004,
+    }
+
+    /// <summary>Dialogo che non blocca mai. Ogni Show e' registrato in <see cref="Shown"/>; lo Show d'istanza
+    /// restituisce il prossimo di <see cref="ScriptedResults"/> (Close a coda vuota), quello statico sempre
+    /// Close. Stato statico: i test che lo usano non vanno eseguiti in parallelo.</summary>
+    public class TaskDialog
+    {
+        private readonly Dictionary<TaskDialogCommandLinkId, string> _commandLinks = new();
+
+        public TaskDialog(string title) { Title = title; }
+
+        /// <summary>Hook: i dialoghi mostrati, in ordine.</summary>
+        public static List<TaskDialog> Shown { get; } = new();
+        /// <summary>Hook: gli esiti dei prossimi Show d'istanza.</summary>
+        public static Queue<TaskDialogResult> ScriptedResults { get; } = new();
+
+        public string Title { get; set; }
+        public string MainInstruction { get; set; } = "";
+        public string MainContent { get; set; } = "";
+        public TaskDialogCommonButtons CommonButtons { get; set; }
+        /// <summary>Hook: i collegamenti aggiunti.</summary>
+        public IReadOnlyDictionary<TaskDialogCommandLinkId, string> CommandLinks => _commandLinks;
+        /// <summary>Hook: l'esito restituito da Show.</summary>
+        public TaskDialogResult Result { get; private set; }
+
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => _commandLinks[id] = mainContent;
+
+        public TaskDialogResult Show()
+        {
+            lock (Shown) return Record(this, ScriptedResults.Count > 0 ? ScriptedResults.Dequeue() : TaskDialogResult.Close);
+        }
+
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            lock (Shown) return Record(new TaskDialog(title) { MainInstruction = mainInstruction }, TaskDialogResult.Close);
+        }
+
+        private static TaskDialogResult Record(TaskDialog dialog, TaskDialogResult result)
+        {
+            dialog.Result = result;
+            Shown.Add(dialog);
+            return result;
+        }
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public class Selection
+    {
+        private List<ElementId> _ids = new();
+        /// <summary>Copia degli id selezionati.</summary>
+        public ICollection<ElementId> GetElementIds() => _ids.ToList();
+        /// <summary>Sostituisce la selezione.</summary>
+        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = elementIds?.Distinct().ToList() ?? new List<ElementId>();
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class SelectionChangedEventArgs : EventArgs
+    {
+        private readonly Document _document;
+        private readonly ISet<ElementId> _selected;
+        /// <summary>Hook: argomenti per il documento e gli id selezionati.</summary>
+        public SelectionChangedEventArgs(Document document, ISet<ElementId> selectedElements) { (_document, _selected) = (document, selectedElements); }
+        public ISet<ElementId> GetSelectedElements() => new HashSet<ElementId>(_selected);
+        public Document GetDocument() => _document;
+    }
+}
