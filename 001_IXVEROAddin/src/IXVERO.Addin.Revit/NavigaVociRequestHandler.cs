@@ -112,11 +112,25 @@ public class NavigaVociRequestHandler : IExternalEventHandler
 
     private void DoSelect(Autodesk.Revit.UI.UIDocument uidoc)
     {
+        var count = Seleziona(uidoc, SelectedGroups);
+        if (count == 0)
+        {
+            Window!.SetStatus("Nessun elemento trovato per le voci selezionate.");
+            return;
+        }
+
+        Window!.SetStatus($"{count} elemento/i selezionato/i nel modello (da {SelectedGroups.Count} voce/i).");
+    }
+
+    /// <summary>Seleziona nel modello gli elementi delle voci indicate; restituisce quanti (0 = la
+    /// selezione di Revit resta com'e').</summary>
+    public static int Seleziona(Autodesk.Revit.UI.UIDocument uidoc, IReadOnlyList<VoceGroup> groups)
+    {
         // HashSet: due voci diverse (stesso codice, varianti differenti) o le stesse due voci di nuovo
         // attive in modo indipendente possono puntare ad overlapping di elementi; un ID elemento va
         // incluso una sola volta nel SetElementIds.
         var ids = new HashSet<int>();
-        foreach (var group in SelectedGroups)
+        foreach (var group in groups)
         {
             foreach (var id in group.ElementIds)
             {
@@ -124,15 +138,12 @@ public class NavigaVociRequestHandler : IExternalEventHandler
             }
         }
 
-        if (ids.Count == 0)
+        if (ids.Count > 0)
         {
-            Window!.SetStatus("Nessun elemento trovato per le voci selezionate.");
-            return;
+            uidoc.Selection.SetElementIds(ids.Select(i => new ElementId((long)i)).ToList());
         }
 
-        var elementIds = ids.Select(i => new ElementId((long)i)).ToList();
-        uidoc.Selection.SetElementIds(elementIds);
-        Window!.SetStatus($"{ids.Count} elemento/i selezionato/i nel modello (da {SelectedGroups.Count} voce/i).");
+        return ids.Count;
     }
 
     private void DoIsola(Document doc, bool keepMatches)
@@ -144,20 +155,46 @@ public class NavigaVociRequestHandler : IExternalEventHandler
             return;
         }
 
-        var matching = CollectElementIdsMatchingEseguito(doc, EseguitoFilter);
+        var filterLabel = EseguitoFilter == EseguitoFilterMode.PartiallyExecuted
+            ? "almeno una voce eseguita"
+            : "tutte le voci eseguite";
+        var mode = keepMatches ? $"con {filterLabel} (EP_Eseguito)" : $"senza {filterLabel} (EP_Eseguito)";
+        int count;
+        try
+        {
+            count = Isola(doc, view, EseguitoFilter, keepMatches, "Isola elementi " + mode);
+        }
+        catch (Exception ex)
+        {
+            Window!.SetStatus("Isolamento fallito: " + ex.Message);
+            return;
+        }
+
+        if (count == 0)
+        {
+            Window!.SetStatus($"Nessun elemento {mode} nella vista corrente.");
+            return;
+        }
+
+        Window!.SetStatus($"Isolati {count} elemento/i {mode} nella vista corrente " +
+                          "(livelli, griglie e simboli di prospetto/sezione restano visibili). " +
+                          "Premi 'Ripristina vista' per tornare alla visualizzazione normale.");
+    }
+
+    /// <summary>Isola temporaneamente nella vista gli elementi di modello che rispettano il filtro
+    /// d'esecuzione (o, con <paramref name="keepMatches"/> falso, tutti gli altri); restituisce quanti
+    /// (0 = vista invariata). Un errore annulla la transazione e risale al chiamante.</summary>
+    public static int Isola(Document doc, View view, EseguitoFilterMode filter, bool keepMatches, string transactionName)
+    {
+        var matching = CollectElementIdsMatchingEseguito(doc, filter);
         var inView = GetModelElementIdsInView(doc, view);
         var inViewByInt = inView.ToDictionary(eid => (int)eid.Value, eid => eid);
         var inViewSet = new HashSet<int>(inViewByInt.Keys);
 
         var target = new HashSet<int>(keepMatches ? matching.Intersect(inViewSet) : inViewSet.Except(matching));
-        var filterLabel = EseguitoFilter == EseguitoFilterMode.Almeno
-            ? "almeno una voce eseguita"
-            : "tutte le voci eseguite";
-        var mode = keepMatches ? $"con {filterLabel} (EP_Eseguito)" : $"senza {filterLabel} (EP_Eseguito)";
         if (target.Count == 0)
         {
-            Window!.SetStatus($"Nessun elemento {mode} nella vista corrente.");
-            return;
+            return 0;
         }
 
         var toKeepVisible = target.Select(i => inViewByInt[i])
@@ -168,23 +205,19 @@ public class NavigaVociRequestHandler : IExternalEventHandler
             .Concat(GetAlwaysVisibleIdsInView(doc, view))
             .ToList();
 
-        using var tx = new Transaction(doc, "Isola elementi " + mode);
+        using var tx = new Transaction(doc, transactionName);
         tx.Start();
         try
         {
             view.IsolateElementsTemporary(toKeepVisible);
         }
-        catch (Exception ex)
+        catch
         {
             tx.RollBack();
-            Window!.SetStatus("Isolamento fallito: " + ex.Message);
-            return;
+            throw;
         }
         tx.Commit();
-
-        Window!.SetStatus($"Isolati {target.Count} elemento/i {mode} nella vista corrente " +
-                          "(livelli, griglie e simboli di prospetto/sezione restano visibili). " +
-                          "Premi 'Ripristina vista' per tornare alla visualizzazione normale.");
+        return target.Count;
     }
 
     private void DoAssignVoce(Document doc, Autodesk.Revit.UI.UIDocument uidoc)

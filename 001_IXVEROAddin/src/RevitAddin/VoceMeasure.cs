@@ -68,8 +68,8 @@ public static class VoceMeasure
             AddRealMeasureAdjustment(doc, el, um, o, widthFt, result);
             if (!o.DetraiAperture)                  // aperture non detratte
             {
-                result.AreaLines.RemoveAll(l => l.Kind == DeductionKind.AperturaOspitata);
-                result.VolumeLines.RemoveAll(l => l.Kind == DeductionKind.AperturaOspitata);
+                result.AreaLines.RemoveAll(l => l.Kind == DeductionKind.Apertura);
+                result.VolumeLines.RemoveAll(l => l.Kind == DeductionKind.Apertura);
             }
         }
         if (area && o.SpalletteMode != 0 && CarriesReveals(all, index))
@@ -134,7 +134,7 @@ public static class VoceMeasure
             ? RoomFaceMeasure.Real(faces)                              // detratte le aperture
             : faces.Sum(f => f.FaceM2);                                // le aperture restano dentro facciata
         if (!detraiAperture)
-            result.AreaLines.RemoveAll(l => l.Kind == DeductionKind.AperturaOspitata);
+            result.AreaLines.RemoveAll(l => l.Kind == DeductionKind.Apertura);
         result.FaceAreaFt2 = netM2 / Units.SquareFeetToSquareMeters(1);
         if (horizFt is null || heightFt is null)
             return;

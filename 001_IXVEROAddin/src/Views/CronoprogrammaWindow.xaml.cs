@@ -144,7 +144,7 @@ namespace IXVERO.Addin.Views
         private ScaleUnit CurrentUnit => UnitCombo.SelectedItem is ComboBoxItem c &&
                                          Enum.TryParse(c.Tag as string, out ScaleUnit u)
             ? u
-            : ScaleUnit.Week;
+            : ScaleUnit.Settimane;
 
         /// <summary>
         /// Rilegge la scala dai controlli e ripopola la griglia. Il conteggio delle

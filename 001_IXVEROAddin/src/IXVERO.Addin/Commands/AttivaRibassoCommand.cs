@@ -44,7 +44,7 @@ public class AttivaRibassoCommand : LicensedCommand
                 var prompt = new PromptDialog(
                     "Percentuale di ribasso da applicare a tutte le voci (0-100):",
                     Titolo,
-                    initialValue: initialGenerale);
+                    defaultValue: initialGenerale);
                 if (prompt.ShowDialog() != true) return Result.Cancelled;
 
                 if (!double.TryParse((prompt.Value ?? string.Empty).Trim().Replace(",", "."),
@@ -58,7 +58,7 @@ public class AttivaRibassoCommand : LicensedCommand
 
                 newSettings = new RibassoSettings
                 {
-                    Mode = percent > 0 ? RibassoMode.Generale : RibassoMode.None,
+                    Mode = percent > 0 ? RibassoMode.Generale : RibassoMode.Off,
                     GeneralePercent = percent,
                     PerCodice = current.PerCodice
                 };
@@ -78,7 +78,7 @@ public class AttivaRibassoCommand : LicensedCommand
 
                 newSettings = new RibassoSettings
                 {
-                    Mode = dialog.Result.Count > 0 ? RibassoMode.PerCodice : RibassoMode.None,
+                    Mode = dialog.Result.Count > 0 ? RibassoMode.PerLavorazione : RibassoMode.Off,
                     GeneralePercent = current.GeneralePercent,
                     PerCodice = dialog.Result
                 };
@@ -87,7 +87,7 @@ public class AttivaRibassoCommand : LicensedCommand
             default:
                 newSettings = new RibassoSettings
                 {
-                    Mode = RibassoMode.None,
+                    Mode = RibassoMode.Off,
                     GeneralePercent = current.GeneralePercent,
                     PerCodice = current.PerCodice
                 };

@@ -20,7 +20,7 @@ public class AvanzamentoEsecuzioneCommand : LicensedCommand
             return Result.Cancelled;
         }
 
-        new CronoprogrammaWindow(doc, tree, readOnlyBaseline: true).ShowDialog();
+        new CronoprogrammaWindow(doc, tree, avanzamento: true).ShowDialog();
         return Result.Succeeded;
     }
 }

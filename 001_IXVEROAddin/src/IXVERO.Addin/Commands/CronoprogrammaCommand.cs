@@ -20,7 +20,7 @@ public class CronoprogrammaCommand : LicensedCommand
             return Result.Cancelled;
         }
 
-        new CronoprogrammaWindow(doc, tree, readOnlyBaseline: false).ShowDialog();
+        new CronoprogrammaWindow(doc, tree, avanzamento: false).ShowDialog();
         return Result.Succeeded;
     }
 }

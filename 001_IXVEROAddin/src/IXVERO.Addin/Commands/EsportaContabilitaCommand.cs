@@ -24,7 +24,7 @@ public class EsportaContabilitaCommand : LicensedCommand
         }
 
         if (!VarianteScopeChooser.TryChoose(doc, "Esporta Contabilita", out var scope)) return Result.Cancelled;
-        items = items.Where(x => scope.Includes(x.Data.Variante)).ToList();
+        items = items.Where(x => scope.Includes(x.Assignment.Variante)).ToList();
         if (items.Count == 0)
         {
             TaskDialog.Show("Esporta Contabilita", $"Nessuna voce assegnata per: {scope.Description}.");
@@ -55,7 +55,7 @@ public class EsportaContabilitaCommand : LicensedCommand
 
         var ribasso = Addin.ExtensibleStorage.RibassoStorage.Read(doc);
         var assignmentData = Core.Computo.SalExportAdjuster.Apply(
-            Core.Computo.RibassoApplier.Apply(items.Select(x => x.Data).ToList(), ribasso),
+            Core.Computo.RibassoApplier.Apply(items.Select(x => x.Assignment).ToList(), ribasso),
             targetSalIndex, salDescription);
         if (assignmentData.Count == 0)
         {

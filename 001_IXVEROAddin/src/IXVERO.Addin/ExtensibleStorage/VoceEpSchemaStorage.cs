@@ -61,27 +61,27 @@ public static class VoceEpSchemaStorage
     {
         var schema = GetOrCreateSchema();
         var entity = new Entity(schema);
-        entity.Set(schema.GetField("Codici"),          voci.Select(v => v.Codice).ToList());
-        entity.Set(schema.GetField("Descrizioni"),     voci.Select(v => v.DesEstesa).ToList());
-        entity.Set(schema.GetField("UM"),              voci.Select(v => v.Um).ToList());
-        entity.Set(schema.GetField("Prezzi"),          voci.Select(v => v.Prezzo).ToList(), UnitTypeId.Currency);
-        entity.Set(schema.GetField("Prezzari"),        voci.Select(v => v.Prezzario ?? string.Empty).ToList());
-        entity.Set(schema.GetField("Supercategorie"),  voci.Select(v => v.Supercategoria ?? string.Empty).ToList());
-        entity.Set(schema.GetField("Categorie"),       voci.Select(v => v.Categoria ?? string.Empty).ToList());
-        entity.Set(schema.GetField("Sottocategorie"),  voci.Select(v => v.Sottocategoria ?? string.Empty).ToList());
-        entity.Set(schema.GetField("ParametriMisurazione"), voci.Select(v => string.Join(MisurazioneParamSep.ToString(),
+        entity.Set<IList<string>>(schema.GetField("Codici"),          voci.Select(v => v.Codice).ToList());
+        entity.Set<IList<string>>(schema.GetField("Descrizioni"),     voci.Select(v => v.DesEstesa).ToList());
+        entity.Set<IList<string>>(schema.GetField("UM"),              voci.Select(v => v.Um).ToList());
+        entity.Set<IList<double>>(schema.GetField("Prezzi"),          voci.Select(v => v.Prezzo).ToList(), UnitTypeId.Currency);
+        entity.Set<IList<string>>(schema.GetField("Prezzari"),        voci.Select(v => v.Prezzario ?? string.Empty).ToList());
+        entity.Set<IList<string>>(schema.GetField("Supercategorie"),  voci.Select(v => v.Supercategoria ?? string.Empty).ToList());
+        entity.Set<IList<string>>(schema.GetField("Categorie"),       voci.Select(v => v.Categoria ?? string.Empty).ToList());
+        entity.Set<IList<string>>(schema.GetField("Sottocategorie"),  voci.Select(v => v.Sottocategoria ?? string.Empty).ToList());
+        entity.Set<IList<string>>(schema.GetField("ParametriMisurazione"), voci.Select(v => string.Join(MisurazioneParamSep.ToString(),
             v.MisurazioneParams ?? new List<string>())).ToList());
-        entity.Set(schema.GetField("CategorieFisse"),  voci.Select(v => v.CategoriaFissa ?? string.Empty).ToList());
-        entity.Set(schema.GetField("IncidenzeManodopera"),   voci.Select(v => v.IncidenzaManodopera).ToList(), UnitTypeId.General);
-        entity.Set(schema.GetField("IncidenzeMateriali"),    voci.Select(v => v.IncidenzaMateriali).ToList(), UnitTypeId.General);
-        entity.Set(schema.GetField("IncidenzeAttrezzature"), voci.Select(v => v.IncidenzaAttrezzature).ToList(), UnitTypeId.General);
-        entity.Set(schema.GetField("IncidenzeSicurezza"),    voci.Select(v => v.IncidenzaSicurezza).ToList(), UnitTypeId.General);
-        entity.Set(schema.GetField("SalPercentuali"), voci.Select(v => string.Join(SalPercentualiSep.ToString(),
+        entity.Set<IList<string>>(schema.GetField("CategorieFisse"),  voci.Select(v => v.CategoriaFissa ?? string.Empty).ToList());
+        entity.Set<IList<double>>(schema.GetField("IncidenzeManodopera"),   voci.Select(v => v.IncidenzaManodopera).ToList(), UnitTypeId.General);
+        entity.Set<IList<double>>(schema.GetField("IncidenzeMateriali"),    voci.Select(v => v.IncidenzaMateriali).ToList(), UnitTypeId.General);
+        entity.Set<IList<double>>(schema.GetField("IncidenzeAttrezzature"), voci.Select(v => v.IncidenzaAttrezzature).ToList(), UnitTypeId.General);
+        entity.Set<IList<double>>(schema.GetField("IncidenzeSicurezza"),    voci.Select(v => v.IncidenzaSicurezza).ToList(), UnitTypeId.General);
+        entity.Set<IList<string>>(schema.GetField("SalPercentuali"), voci.Select(v => string.Join(SalPercentualiSep.ToString(),
             (v.SalPercentuali ?? new List<double>()).Select(p => p.ToString(System.Globalization.CultureInfo.InvariantCulture)))).ToList());
-        entity.Set(schema.GetField("Varianti"), voci.Select(v => v.Variante).ToList());
-        entity.Set(schema.GetField("SalDate"),  voci.Select(v => IXVERO.Core.Prezzario.SalDates.Format(v.SalDate ?? new List<DateTime?>())).ToList());
-        entity.Set(schema.GetField("Fasi"),     voci.Select(v => v.FaseId ?? string.Empty).ToList());
-        entity.Set(schema.GetField("OpzioniSpallette"), voci.Select(v =>
+        entity.Set<IList<int>>(schema.GetField("Varianti"), voci.Select(v => v.Variante).ToList());
+        entity.Set<IList<string>>(schema.GetField("SalDate"),  voci.Select(v => IXVERO.Core.Prezzario.SalDates.Format(v.SalDate ?? new List<DateTime?>())).ToList());
+        entity.Set<IList<string>>(schema.GetField("Fasi"),     voci.Select(v => v.FaseId ?? string.Empty).ToList());
+        entity.Set<IList<string>>(schema.GetField("OpzioniSpallette"), voci.Select(v =>
             IXVERO.Core.Computo.OpzioniVoce.Format(v.SpalletteMode, v.SpalletteTelaioM, v.SpalletteDavanzale,
                                                    v.Lato, v.RegolaQuantita, v.DetraiAperture)).ToList());
         element.SetEntity(entity);

@@ -434,7 +434,7 @@ namespace IXVERO.Addin.Revit
                 {
                     Label = label,
                     AreaM2 = Units.SquareFeetToSquareMeters(width.Value * height.Value),
-                    Kind = DeductionKind.Opening
+                    Kind = DeductionKind.Apertura
                 });
             }
 
@@ -533,7 +533,7 @@ namespace IXVERO.Addin.Revit
                 {
                     Label = label,
                     AreaM2 = Units.CubicFeetToCubicMeters(volumeFt3),
-                    Kind = DeductionKind.Opening
+                    Kind = DeductionKind.Apertura
                 });
             }
 
@@ -609,7 +609,7 @@ namespace IXVERO.Addin.Revit
                 {
                     Label = label,
                     AreaM2 = -(perimeter * depthM),
-                    Kind = DeductionKind.Reveal
+                    Kind = DeductionKind.Spallette
                 });
             }
 

@@ -122,7 +122,7 @@ namespace IXVERO.Addin.Revit
 
             if (match.Target == null)
             {
-                me.Outcome = MigrationOutcome.NonTrovato;
+                me.Outcome = MigrationOutcome.NonRiassociato;
                 return me;
             }
 
@@ -133,7 +133,7 @@ namespace IXVERO.Addin.Revit
             if (!options.SostituisciVociEsistenti
                 && VoceEpSchemaStorage.ReadVoci(tgt).Count > 0)
             {
-                me.Outcome = MigrationOutcome.Skippato;
+                me.Outcome = MigrationOutcome.VociEsistentiMantenute;
             }
             else
             {
@@ -141,7 +141,7 @@ namespace IXVERO.Addin.Revit
                 RemapPhases(voci, phaseMap);
                 VoceEpSchemaStorage.Write(tgt, voci);
                 RollupParamsWriter.Update(target, tgt, voci);
-                me.Outcome = MigrationOutcome.Copiato;
+                me.Outcome = MigrationOutcome.Migrato;
             }
 
             me.TargetLines.AddRange(Lines(target, tgt));
@@ -171,14 +171,14 @@ namespace IXVERO.Addin.Revit
             if (!options.SostituisciVociEsistenti
                 && VoceEpSchemaStorage.ReadVoci(tgtInfo).Count > 0)
             {
-                me.Outcome = MigrationOutcome.Skippato;
+                me.Outcome = MigrationOutcome.VociEsistentiMantenute;
             }
             else
             {
                 RemapPhases(voci, phaseMap);
                 VoceEpSchemaStorage.Write(tgtInfo, voci);
                 RollupParamsWriter.Update(target, tgtInfo, voci);
-                me.Outcome = MigrationOutcome.Copiato;
+                me.Outcome = MigrationOutcome.Migrato;
             }
 
             me.TargetLines.AddRange(Lines(target, tgtInfo));
@@ -287,7 +287,7 @@ namespace IXVERO.Addin.Revit
             }
 
             var ribasso = RibassoStorage.Read(source);
-            if (ribasso.Mode != IXVERO.Core.Computo.RibassoMode.Uniforme
+            if (ribasso.Mode != IXVERO.Core.Computo.RibassoMode.Off
                 || ribasso.PerCodice.Count > 0)
             {
                 RibassoStorage.Write(target, ribasso);

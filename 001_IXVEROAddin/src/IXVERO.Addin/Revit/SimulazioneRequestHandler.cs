@@ -86,6 +86,14 @@ public class SimulazioneRequestHandler : IExternalEventHandler
         Document? doc = app.ActiveUIDocument?.Document;
         if (doc is null) return;
 
+        var range = Load(doc);
+        Window?.OnLoaded(range?.Start, range?.End, _elements.Count, _elements.Count(e => e.Inizio is not null));
+    }
+
+    /// <summary>Legge gli elementi con voci e la loro data di completamento; restituisce
+    /// l'intervallo delle date SAL del modello (null se non ce ne sono).</summary>
+    public (DateTime Start, DateTime End)? Load(Document doc)
+    {
         var elements = new List<(long Id, DateTime? Inizio)>();
         var dates = new List<DateTime?>();
         if (VoceEpSchemaStorage.AnySchemaExists())
@@ -102,9 +110,7 @@ public class SimulazioneRequestHandler : IExternalEventHandler
             }
         }
         _elements = elements;
-
-        var range = ConstructionTimeline.Range(dates);
-        Window?.OnLoaded(range?.Item1, range?.Item2, elements.Count, elements.Count(e => e.Inizio is not null));
+        return ConstructionTimeline.Range(dates);
     }
 
     private void Apply(UIApplication app, DateTime at, bool showIncomplete)
@@ -117,6 +123,23 @@ public class SimulazioneRequestHandler : IExternalEventHandler
             return;
         }
 
+        try { ApplyAt(doc, view, at, showIncomplete); }
+        catch (Exception ex)
+        {
+            Window?.SetStatus("Impossibile aggiornare la vista: " + ex.Message);
+            return;
+        }
+
+        int haveData = _elements.Count(e => e.Inizio is DateTime d && d.Date <= at.Date),
+            noData = _elements.Count(e => e.Inizio is null);
+        Window?.OnApplied(at, haveData, _elements.Count, noData, showIncomplete);
+    }
+
+    /// <summary>Nasconde nella vista gli elementi non ancora completati a <paramref name="at"/>
+    /// (e quelli senza data se non vanno mostrati), rimostrando quelli nascosti da noi che
+    /// nel frattempo lo sono. Un errore annulla la transazione e risale al chiamante.</summary>
+    public void ApplyAt(Document doc, View view, DateTime at, bool showIncomplete)
+    {
         if (_viewId is not null && _viewId != view.Id)
             Unhide(doc);
         _viewId = view.Id;
@@ -146,20 +169,15 @@ public class SimulazioneRequestHandler : IExternalEventHandler
                 if (newlyVisible.Count > 0)
                     view.UnhideElements(newlyVisible);
             }
-            catch (Exception ex)
+            catch
             {
                 tx.RollBack();
-                Window?.SetStatus("Impossibile aggiornare la vista: " + ex.Message);
-                return;
+                throw;
             }
             tx.Commit();
             foreach (var id in newlyHidden) _hiddenByUs.Add(id);
             foreach (var id in newlyVisible) _hiddenByUs.Remove(id);
         }
-
-        int haveData = _elements.Count(e => e.Inizio is DateTime d && d.Date <= at.Date),
-            noData = _elements.Count(e => e.Inizio is null);
-        Window?.OnApplied(at, haveData, _elements.Count, noData, showIncomplete);
     }
 
     private int Unhide(Document doc)

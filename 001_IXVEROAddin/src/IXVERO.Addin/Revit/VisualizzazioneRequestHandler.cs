@@ -67,10 +67,16 @@ public class VisualizzazioneRequestHandler : IExternalEventHandler
             Window?.SetStatus("La vista attiva non consente sostituzioni grafiche (es. tavola, abaco, legenda): attiva una pianta, una sezione, un prospetto o una vista 3D.");
             return;
         }
+        Window?.OnApplied(criterio, Apply(doc, view, criterio, settings));
+    });
 
+    /// <summary>Colora la vista secondo il criterio, dopo aver tolto la colorazione precedente
+    /// di IXVERO, e ricorda gli elementi colorati sulla vista (transazione propria).</summary>
+    public static VisualizzazioneResult Apply(Document doc, View view, VisualizzazioneCriterio criterio, VisualizzazioneSettings settings)
+    {
         var phases = SalPhasesStorage.Read(doc);
-        bool perVoce = criterio is VisualizzazioneCriterio.VocePercentuale or VisualizzazioneCriterio.VoceImporto
-            or VisualizzazioneCriterio.VoceVariantePercentuale;
+        bool perVoce = criterio is VisualizzazioneCriterio.SalPrevalente or VisualizzazioneCriterio.Completati
+            or VisualizzazioneCriterio.Percentuale;
         bool schemaExists = VoceEpSchemaStorage.AnySchemaExists();
         // The solid fill a per-element graphic override needs to become a visible colour.
         FillPatternElement? solidFill = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>()
@@ -113,8 +119,8 @@ public class VisualizzazioneRequestHandler : IExternalEventHandler
         }
         VisualizzazioneOverridesStorage.Write(view, coloured);
         tx.Commit();
-        Window?.OnApplied(criterio, result);
-    });
+        return result;
+    }
 
     /// <summary>"Ripristina": clear the overrides this add-in set on the active view — only
     /// its own, the designer's other graphics are untouched.</summary>
@@ -127,18 +133,23 @@ public class VisualizzazioneRequestHandler : IExternalEventHandler
             Window?.SetStatus("La vista attiva non consente sostituzioni grafiche: non c'e' nulla da ripristinare.");
             return;
         }
-        int restored;
-        using (var tx = new Transaction(doc, "IXVERO - Ripristina visualizzazione"))
-        {
-            tx.Start();
-            restored = ClearTracked(doc, view);
-            VisualizzazioneOverridesStorage.Write(view, Array.Empty<ElementId>());   // record erased
-            tx.Commit();
-        }
+        int restored = Reset(doc, view);
         Window?.SetStatus(restored == 0
             ? "Nessuna sostituzione di IXVERO nella vista '" + view.Name + "'."
             : $"Ripristinati {restored} elementi nella vista '{view.Name}' (tolte solo le sostituzioni messe da IXVERO).");
     });
+
+    /// <summary>Toglie dalla vista le sostituzioni messe da IXVERO e ne cancella la traccia;
+    /// restituisce quanti elementi sono stati ripristinati.</summary>
+    public static int Reset(Document doc, View view)
+    {
+        using var tx = new Transaction(doc, "IXVERO - Ripristina visualizzazione");
+        tx.Start();
+        int restored = ClearTracked(doc, view);
+        VisualizzazioneOverridesStorage.Write(view, Array.Empty<ElementId>());   // record erased
+        tx.Commit();
+        return restored;
+    }
 
     private void Enqueue(Action<UIApplication> action)
     {

@@ -26,7 +26,7 @@ namespace IXVERO.Addin.Views
                 assignments.Any(l => l.Deductions.Count(m => m.Kind == kind) > 1);
 
             var items = new List<ChecklistItem>();
-            if (Multiple(DeductionKind.Aperture))
+            if (Multiple(DeductionKind.Apertura))
                 items.Add(new ChecklistItem(
                     "Detrazioni delle aperture: una sola riga per elemento (somma delle aree)",
                     Aperture, false));

@@ -35,7 +35,7 @@ public partial class GestisciVociWindow : Window
         foreach (var r in rows) SalColumns.RoundToIntegers(r.Voce.SalPercentuali);
         FaseSpallette.SetPhases(PhaseHelper.List(doc));
         HeaderTextBlock.Text = $"Voci assegnate alla selezione corrente ({nElementi} elemento/i, {rows.Count} voce/i)";
-        SalColumns.Attach(RowsListView);
+        SalColumns.Attach(RowsListView, null);
         RebuildSalColumns();
         RefreshList();
     }
@@ -49,7 +49,7 @@ public partial class GestisciVociWindow : Window
         }
 
         var dlg = new QuantitaUmWindow(_doc, _selectedRow.Element, _selectedRow.Voce, _selectedRow.Voce.RegolaQuantita,
-            quantityFactor: 1) { Owner = this };
+            nElementi: 1) { Owner = this };
         if (dlg.ShowDialog() != true) return;
 
         _selectedRow.Voce.RegolaQuantita = dlg.Rule;

@@ -23,11 +23,11 @@ public partial class QuantitaUmWindow : Window
     private static readonly (string Label, QuantityBase Base, double Coef1, string Coef1Label, double Coef2, string Coef2Label)[] Presets =
     {
         ("Peso da volume x peso specifico (es. acciaio 7850 kg/mc)", QuantityBase.Volume, 7850.0, "peso specifico kg/mc", 1.0, ""),
-        ("Peso da lunghezza x peso lineare (kg/m)", QuantityBase.Length, 1.0, "kg/m", 1.0, ""),
+        ("Peso da lunghezza x peso lineare (kg/m)", QuantityBase.Lunghezza, 1.0, "kg/m", 1.0, ""),
         ("Peso da area x peso per mq (kg/mq)", QuantityBase.Area, 1.0, "kg/mq", 1.0, ""),
         ("Peso da area x spessore x peso specifico (lamiere)", QuantityBase.Area, 0.01, "spessore m", 7850.0, "peso specifico kg/mc"),
-        ("Da un parametro Revit (es. Peso)", QuantityBase.Parameter, 1.0, "", 1.0, ""),
-        ("Valore manuale (uguale per ogni elemento)", QuantityBase.ManualValue, 1.0, "", 1.0, ""),
+        ("Da un parametro Revit (es. Peso)", QuantityBase.Parametro, 1.0, "", 1.0, ""),
+        ("Valore manuale (uguale per ogni elemento)", QuantityBase.Manuale, 1.0, "", 1.0, ""),
     };
 
     internal static string fq(double? v, string unit) => v.HasValue
@@ -74,8 +74,8 @@ public partial class QuantitaUmWindow : Window
         {
             "mq" or "m2" or "m²" => QuantityBase.Area,
             "mc" or "m3" or "m³" => QuantityBase.Volume,
-            "ml" or "m" => QuantityBase.Length,
-            _ when UmClassifier.IsAutomatic(um) => QuantityBase.ManualValue,
+            "ml" or "m" => QuantityBase.Lunghezza,
+            _ when UmClassifier.IsAutomatic(um) => QuantityBase.Manuale,
             _ => null,
         };
         return b.HasValue ? new QuantityRule { Base = b.Value } : FromPreset(0);
@@ -139,11 +139,11 @@ public partial class QuantitaUmWindow : Window
     private void UpdatePreview()
     {
         var rule = Read();
-        bool needsParam = (rule?.Base == QuantityBase.Parameter) || BaseComboBox.SelectedIndex == (int)QuantityBase.Parameter;
+        bool needsParam = (rule?.Base == QuantityBase.Parametro) || BaseComboBox.SelectedIndex == (int)QuantityBase.Parametro;
         ParamLabel.Visibility = needsParam ? Visibility.Visible : Visibility.Collapsed;
         ParamComboBox.Visibility = needsParam ? Visibility.Visible : Visibility.Collapsed;
 
-        var m = ElementMeasuresReader.Read(_doc, _reference, rule?.Base == QuantityBase.Parameter ? rule.ParamName : null,
+        var m = ElementMeasuresReader.Read(_doc, _reference, rule?.Base == QuantityBase.Parametro ? rule.ParamName : null,
                                            _voce.Lato, _voce.FaseId);
         MeasuresTextBlock.Text = $"{_reference.Category?.Name ?? "Elemento"} \"{_reference.Name}\"  (id {_reference.Id.Value})\n"
             + $"Lunghezza {fq(m.LengthM, "m")}   ·   Altezza {fq(m.HeightM, "m")}   ·   Larghezza {fq(m.WidthM, "m")}\n"
@@ -158,13 +158,13 @@ public partial class QuantitaUmWindow : Window
     {
         var rule = Read();
         if (rule == null) { MessageBox.Show("Controlla i numeri inseriti (coefficienti e sfrido).", "Gestione quantità/UM"); return; }
-        if (rule.Base == QuantityBase.Parameter && rule.ParamName.Length == 0)
+        if (rule.Base == QuantityBase.Parametro && rule.ParamName.Length == 0)
         {
             MessageBox.Show("Scegli il parametro Revit da cui leggere il valore.", "Gestione quantità/UM"); return;
         }
         // Se sull'elemento di riferimento la regola non dà un valore, si chiede conferma prima di applicarla.
         var m = ElementMeasuresReader.Read(_doc, _reference,
-            rule.Base == QuantityBase.Parameter ? rule.ParamName : null, _voce.Lato, _voce.FaseId);
+            rule.Base == QuantityBase.Parametro ? rule.ParamName : null, _voce.Lato, _voce.FaseId);
         if (rule.Compute(m) == null && MessageBox.Show(
                 "Sull'elemento di riferimento la misura scelta non è disponibile (n.d.): per elementi simili la quantità "
                 + "risulterà non calcolabile. Applicare comunque?", "Gestione quantità/UM",

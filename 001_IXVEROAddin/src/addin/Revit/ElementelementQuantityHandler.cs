@@ -43,6 +43,21 @@ public class ElencoLavorazioniRequestHandler : IExternalEventHandler
         var doc = ActiveDocOrFail(app);
         if (doc is null) return;
 
+        int skipped;
+        try { skipped = Save(doc, items); }
+        catch (Exception ex)
+        {
+            Window?.OnSaveFailed(ex.Message);
+            return;
+        }
+        Window?.OnSaved(items, skipped);
+    });
+
+    /// <summary>Scrive percentuali e date SAL nelle voci degli elementi (transazione propria);
+    /// restituisce quante voci non sono state applicate perche' l'elemento o la voce e' cambiato.
+    /// Un errore annulla la transazione e risale al chiamante.</summary>
+    public static int Save(Document doc, IReadOnlyList<SalSaveItem> items)
+    {
         var skipped = 0;
         using (var tx = new Transaction(doc, "Aggiorna avanzamento SAL"))
         {
@@ -74,17 +89,15 @@ public class ElencoLavorazioniRequestHandler : IExternalEventHandler
                     VoceEpSchemaStorage.Write(wall, voci);
                 }
             }
-            catch (Exception ex)
+            catch
             {
                 tx.RollBack();
-                Window?.OnSaveFailed(ex.Message);
-                return;
+                throw;
             }
             tx.Commit();
         }
-
-        Window?.OnSaved(items, skipped);
-    });
+        return skipped;
+    }
 
     public void RequestAddSal() => Enqueue(AddSal);
 

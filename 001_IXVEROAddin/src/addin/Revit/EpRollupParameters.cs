@@ -13,7 +13,7 @@ public static class EpRollupParameters
     public static void EnsureAll(Document doc, IReadOnlyCollection<Category> categories)
         => SharedParameterBinder.EnsureAllBound(doc, categories, Defs);
 
-    private static readonly SharedParamDef[] Defs =
+    internal static readonly SharedParamDef[] Defs =
     {
         new("EP_Codice", "29914eb0-09f6-4782-a603-6178c2139376", SpecTypeId.String.Text,
             "Codice/i della voce di elenco prezzi assegnata/e"),

@@ -111,7 +111,7 @@ namespace IXVERO.Addin.Views
             _rows = rows;
             _phases = phases;
             _loaded = true;
-            SalColumns.Rebuild((GridView)RowsListView.View, _phases, _dynamicSalColumns);
+            SalColumns.Rebuild((GridView)RowsListView.View, _phases, _dynamicSalColumns, null);
             UpdateVarianteFilter(varianti);
             ApplyGrouping();
             StatusTextBlock.Text = phases.Count == 0

@@ -45,10 +45,39 @@ public static class GestisciVociService
         if (!window.Saved)
             return Annullata;
 
+        int aggiornati;
+        try
+        {
+            aggiornati = Salva(doc, window.Rows, variante, phases, window.SalPhases);
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show(
+                "Salvataggio fallito:\n\n" + ex.Message,
+                "Gestisci voci della selezione");
+            return "Errore durante il salvataggio: " + ex.Message;
+        }
+
+        // Elenco Lavori aperto -> ricalcolo (vale anche per <Multipli>).
+        ElencoLavorazioniWindow.Current?.MarkStale();
+
+        var deleted = window.Rows.Count(r => r.Deleted);
+        return $"OK — voci aggiornate su {aggiornati} elemento/i ({deleted} eliminata/e).";
+    }
+
+    /// <summary>
+    /// Salva le righe confermate nell'editor (transazione propria): per ogni elemento le voci
+    /// della variante sono sostituite da quelle delle righe non eliminate, le voci delle altre
+    /// varianti restano; aggiorna i parametri EP_* e, se cambiate, le fasi SAL. Restituisce gli
+    /// elementi aggiornati. Un errore annulla la transazione e risale al chiamante.
+    /// </summary>
+    public static int Salva(Document doc, IReadOnlyList<ManageRow> rows, int variante,
+        IReadOnlyList<string> fasiPrima, IReadOnlyList<string> fasi)
+    {
         // Raggruppa le righe per elemento: le voci della variante corrente
         // vengono sostituite, le voci delle ALTRE varianti conservate invariate.
         var perElement = new Dictionary<int, (Element El, List<VoceEP> Voci)>();
-        foreach (var r in window.Rows)
+        foreach (var r in rows)
         {
             var eid = (int)r.Element.Id.Value;
             if (!perElement.TryGetValue(eid, out var slot))
@@ -82,28 +111,20 @@ public static class GestisciVociService
             // totale/fasi restano lazy dal campionamento (vedi EpRollupParameters).
             EpRollupParameters.EnsureAll(doc, categories);
             // F14-A: persiste le fasi solo se modificate nell'editor.
-            if (!window.SalPhases.SequenceEqual(phases))
-                SalPhasesStorage.Write(doc, window.SalPhases);
+            if (!fasi.SequenceEqual(fasiPrima))
+                SalPhasesStorage.Write(doc, fasi);
             foreach (var group in perElement.Values)
             {
                 VoceEpSchemaStorage.Write(group.El, group.Voci);
                 RollupParamsWriter.Update(doc, group.El, group.Voci);
             }
         }
-        catch (Exception ex)
+        catch
         {
             tx.RollBack();
-            System.Windows.MessageBox.Show(
-                "Salvataggio fallito:\n\n" + ex.Message,
-                "Gestisci voci della selezione");
-            return "Errore durante il salvataggio: " + ex.Message;
+            throw;
         }
         tx.Commit();
-
-        // Elenco Lavori aperto -> ricalcolo (vale anche per <Multipli>).
-        ElencoLavorazioniWindow.Current?.MarkStale();
-
-        var deleted = window.Rows.Count(r => r.Deleted);
-        return $"OK — voci aggiornate su {perElement.Count} elemento/i ({deleted} eliminata/e).";
+        return perElement.Count;
     }
 }

@@ -65,7 +65,7 @@ public class GruppiSelezioneRequestHandler : IExternalEventHandler
     private static List<Element> SelectedElements(Document doc, UIDocument uidoc)
         => [.. uidoc.Selection.GetElementIds().Select(doc.GetElement).Where(e => e is not null)];
 
-    private string Create(Document doc, UIDocument uidoc)
+    public string Create(Document doc, UIDocument uidoc)
     {
         var selection = SelectedElements(doc, uidoc);
         if (selection.Count == 0)
@@ -107,7 +107,7 @@ public class GruppiSelezioneRequestHandler : IExternalEventHandler
         return $"Tolti {before - g.UniqueIds.Count} elementi da \"{g.Name}\".";
     }
 
-    private string SelectInRevit(Document doc, UIDocument uidoc)
+    public string SelectInRevit(Document doc, UIDocument uidoc)
     {
         var g = GruppiSelezioneStorage.Read(doc).FirstOrDefault(x => x.Name == GroupName);
         if (g is null) return "Gruppo non trovato.";
@@ -116,7 +116,7 @@ public class GruppiSelezioneRequestHandler : IExternalEventHandler
         return $"Selezionati in Revit {ids.Count} elementi del gruppo \"{g.Name}\".";
     }
 
-    private string Rename(Document doc)
+    public string Rename(Document doc)
     {
         var gruppi = GruppiSelezioneStorage.Read(doc);
         var g = gruppi.FirstOrDefault(x => x.Name == GroupName);
