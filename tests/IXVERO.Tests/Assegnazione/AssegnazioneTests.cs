@@ -197,7 +197,7 @@ public class AssegnazioneTests
         Assert.Equal([eseguito.Id, aMeta.Id], uidoc.Selection.GetElementIds());
 
         Assert.Equal(1, NavigaVociRequestHandler.Isola(doc, vista, EseguitoFilterMode.AllExecuted, true, "t"));
-        Assert.Equal([eseguito.Id.Value, livello.Id.Value], vista.TemporaryIsolatedElementIds.Select(i => i.Value).Order());
+        Assert.Equal([livello.Id.Value, eseguito.Id.Value], vista.TemporaryIsolatedElementIds.Select(i => i.Value).Order());
         Assert.Equal(2, NavigaVociRequestHandler.Isola(doc, vista, EseguitoFilterMode.PartiallyExecuted, true, "t"));
         Assert.Equal(1, NavigaVociRequestHandler.Isola(doc, vista, EseguitoFilterMode.PartiallyExecuted, false, "t"));
         Assert.Contains(aperto.Id, vista.TemporaryIsolatedElementIds);
