@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using IXVERO.Addin.ExtensibleStorage;
+using IXVERO.Addin.Reporting;
 using IXVERO.Core.Computo;
 using IXVERO.Core.Prezzario;
 
@@ -65,29 +66,16 @@ public static class RollupParamsWriter
     }
 
     /// <summary>
-    /// Quantita' di ogni voce sull'elemento, misurata come nel computo: quantita' fissa, regola di
-    /// quantita' oppure misure dell'elemento con le detrazioni delle aperture della voce.
+    /// Quantita' di ogni voce sull'elemento, misurata come nei rapporti e nella migrazione
+    /// (<see cref="VociReportDataCollector.Quantities"/>): quantita' fissa, regola di quantita'
+    /// oppure misure dell'elemento con le detrazioni delle aperture della voce.
     /// </summary>
     private static List<double?> Quantities(Document doc, Element el, IReadOnlyList<VoceEP> voci)
-    {
-        var type = ElementDimensionReader.GetElementType(doc, el);
-        double? lengthFt = ElementDimensionReader.GetLengthFt(el, type);
-        double? widthFt = ElementDimensionReader.GetWidthFt(el, type);
-        double? heightFt = ElementDimensionReader.GetHeightFt(el, type);
-        double? nativeAreaFt2 = ElementDimensionReader.GetNativeAreaFt2(el);
-        double? nativeVolumeFt3 = ElementDimensionReader.GetNativeVolumeFt3(el);
-        var options = voci.Select(VoceMeasureOptions.From).ToList();
-        var rules = RegoleQuantitaStorage.Read(doc);
-        return voci.Select((v, index) =>
+        => VociReportDataCollector.Quantities(doc, el, voci.Select(v => new VoceAssignmentRecord
         {
-            var lines = VoceMeasure.Lines(doc, el, v.Um, options, index, widthFt);
-            return v.QuantitaFissa is null && QuantityRuleResolver.TryResolve(doc, el, v.RegolaQuantita, v.Codice, v.Um, rules, out var r, out _, v.Lato, v.FaseId)
-                ? r
-                : ElementQuantityCalculator.Compute(v.Um,
-                    lines.OnlyReveals ? 0 : lengthFt,
-                    widthFt,
-                    lines.OnlyReveals ? 0 : heightFt,
-                    lines.AreaLines, lines.VolumeLines, lines.FaceAreaFt2 ?? nativeAreaFt2, v.QuantitaFissa, nativeVolumeFt3);
-        }).ToList();
-    }
+            Codice = v.Codice, Um = v.Um, Prezzo = v.Prezzo, QuantitaFissa = v.QuantitaFissa,
+            RegolaQuantita = v.RegolaQuantita, Lato = v.Lato, FaseId = v.FaseId ?? string.Empty,
+            Variante = v.Variante, SpalletteMode = v.SpalletteMode, SpalletteTelaioM = v.SpalletteTelaioM,
+            SpalletteDavanzale = v.SpalletteDavanzale, DetraiAperture = v.DetraiAperture,
+        }).ToList()).Select(q => q.Quantita).ToList();
 }
