@@ -108,6 +108,7 @@ public static class VoceAssignmentService
         }
 
         voce.RegolaQuantita = null;
+        voce.QuantitaFissa = null;
         QuantityRule? rule = null;
         HashSet<ElementId>? fallbackOnlyIds = null;
         if (quantitaUmPersonalizzata)
