@@ -120,7 +120,6 @@ public class DocumentSet : IEnumerable
 {
     private readonly List<Document> _items;
     internal DocumentSet(IEnumerable<Document> items) { _items = items.ToList(); }
-    public int Size => _items.Count;
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
@@ -132,8 +131,6 @@ public class PhaseArray : IEnumerable
 {
     private readonly List<Phase> _items;
     internal PhaseArray(IEnumerable<Phase> items) { _items = items.ToList(); }
-    public int Size => _items.Count;
-    public Phase get_Item(int index) => _items[index];
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 

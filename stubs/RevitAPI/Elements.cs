@@ -84,8 +84,6 @@ public class Element
     private readonly Dictionary<Definition, Parameter> _bound = new();
     private readonly Dictionary<Guid, Entity> _entities = new();
     private ElementId _typeId = ElementId.InvalidElementId;
-    private BoundingBoxXYZ _boundingBox;
-    private GeometryElement _geometry;
 
     public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
     /// <summary>Generato da <see cref="Document.Add{T}"/> se vuoto (hook: impostabile prima).</summary>
@@ -99,8 +97,7 @@ public class Element
     public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
     public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
 
-    /// <summary>Parametri visibili: quelli di <see cref="AddParameter"/> e i condivisi legati alla categoria.
-    /// I built-in di <see cref="SetBuiltInParameter"/> restano fuori (come IsOpeningInfill).</summary>
+    /// <summary>Parametri visibili: quelli di <see cref="AddParameter"/> e i condivisi legati alla categoria.</summary>
     public ParameterSet Parameters => new(VisibleParameters());
     public Parameter LookupParameter(string name) => VisibleParameters().FirstOrDefault(p => p.Definition.Name == name);
     public Parameter get_Parameter(BuiltInParameter parameterId) => _builtIns.GetValueOrDefault(parameterId);
@@ -125,10 +122,10 @@ public class Element
         return _entities.Remove(schema.GUID);
     }
 
-    /// <summary>Il riquadro di <see cref="SetBoundingBox"/> (vista ignorata).</summary>
-    public BoundingBoxXYZ get_BoundingBox(View view) => _boundingBox;
-    /// <summary>La geometria di <see cref="SetGeometry"/> (opzioni ignorate).</summary>
-    public GeometryElement get_Geometry(Options options) => _geometry;
+    /// <summary>Nessun riquadro nello stand-in (null, come per un elemento senza geometria).</summary>
+    public BoundingBoxXYZ get_BoundingBox(View view) => null;
+    /// <summary>Nessuna geometria nello stand-in (null).</summary>
+    public GeometryElement get_Geometry(Options options) => null;
     public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.Element == this ? reference.GeometryObject : null;
 
     /// <summary>Le istanze ospitate (<see cref="FamilyInstance.Host"/> == questo elemento) che passano il filtro.</summary>
@@ -149,15 +146,6 @@ public class Element
         if (builtIn is BuiltInParameter bip) _builtIns[bip] = parameter;
         return parameter;
     }
-
-    /// <summary>Hook: parametro built-in nascosto, NON elencato in <see cref="Parameters"/>.</summary>
-    public Parameter SetBuiltInParameter(BuiltInParameter parameterId, object value, ForgeTypeId spec = null, bool isReadOnly = true)
-        => _builtIns[parameterId] = Parameter.Create(this, parameterId.ToString(), value, spec, parameterId, isReadOnly);
-
-    /// <summary>Hook: riquadro per <see cref="get_BoundingBox"/>.</summary>
-    public void SetBoundingBox(BoundingBoxXYZ boundingBox) => _boundingBox = boundingBox;
-    /// <summary>Hook: geometria per <see cref="get_Geometry"/>.</summary>
-    public void SetGeometry(GeometryElement geometry) => _geometry = geometry;
 
     private List<Parameter> VisibleParameters() => _parameters.Concat(
         (Document?.ParameterBindings.DefinitionsFor(Category) ?? Enumerable.Empty<Definition>())
@@ -198,12 +186,10 @@ public class ProjectInfo : Element { }
 /// <summary>Fase (in <see cref="Document.Phases"/> nell'ordine di aggiunta).</summary>
 public class Phase : Element { }
 
-/// <summary>Oggetto ospitante: facce laterali per <see cref="HostObjectUtils.GetSideFaces"/>.</summary>
+/// <summary>Oggetto ospitante: facce laterali per <see cref="HostObjectUtils.GetSideFaces"/> (nessuna nello stand-in).</summary>
 public class HostObject : Element
 {
     internal Dictionary<ShellLayerType, List<Face>> SideFaces { get; } = new();
-    /// <summary>Hook: facce laterali del lato indicato.</summary>
-    public void SetSideFaces(ShellLayerType side, params Face[] faces) => SideFaces[side] = faces.ToList();
 }
 
 /// <summary>Muro (categoria predefinita Muri).</summary>

@@ -30,12 +30,6 @@ public class Schema
     /// <summary>Il campo con quel nome, o null.</summary>
     public Field GetField(string name) => _fields.FirstOrDefault(f => f.FieldName == name);
 
-    /// <summary>Hook solo per i test: svuota il registro degli schemi del processo.</summary>
-    public static void ResetRegistry()
-    {
-        lock (_registry) _registry.Clear();
-    }
-
     /// <summary>Registra lo schema; con un GUID gia' registrato restituisce quello se ha gli stessi campi,
     /// altrimenti ArgumentException.</summary>
     internal static Schema Register(Schema schema)

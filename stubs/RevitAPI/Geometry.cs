@@ -101,7 +101,6 @@ public class FaceArray : IEnumerable
 {
     private readonly List<Face> _items;
     internal FaceArray(IEnumerable<Face> faces) { _items = faces.ToList(); }
-    public int Size => _items.Count;
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
@@ -164,7 +163,7 @@ public enum ShellLayerType { Exterior = 0, Interior = 1 }
 
 public static class HostObjectUtils
 {
-    /// <summary>Riferimenti alle facce di <see cref="HostObject.SetSideFaces"/> (nessuna se non impostate).</summary>
+    /// <summary>Riferimenti alle facce laterali del lato indicato (nessuna se non ce ne sono).</summary>
     public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side)
         => hostObject.SideFaces.GetValueOrDefault(side, new List<Face>()).Select(f => new Reference(hostObject, f)).ToList();
 }
@@ -207,13 +206,6 @@ public class SpatialElementGeometryResults
 
     public IList<SpatialElementBoundarySubface> GetBoundaryFaceInfo(Face face)
         => _subfaces.TryGetValue(face, out var list) ? list.ToList() : new List<SpatialElementBoundarySubface>();
-
-    /// <summary>Hook: associa una sottofaccia di contorno a una faccia del solido del locale.</summary>
-    public void AddBoundaryFaceInfo(Face face, SpatialElementBoundarySubface subface)
-    {
-        if (!_subfaces.TryGetValue(face, out var list)) _subfaces[face] = list = new List<SpatialElementBoundarySubface>();
-        list.Add(subface);
-    }
 }
 
 /// <summary>Parte di contorno di un locale: l'elemento delimitante e la sua faccia (hook: costruibile).</summary>

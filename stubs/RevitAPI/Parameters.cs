@@ -62,7 +62,7 @@ public static class UnitTypeId
     public static ForgeTypeId KilogramsPerCubicMeter { get; } = new("autodesk.unit.unit:kilogramsPerCubicMeter-1.0.1");
 }
 
-/// <summary>Conversioni dalle/alle unita' interne (ft, ft², ft³, kg, kg/ft, kg/ft², kg/ft³).</summary>
+/// <summary>Conversioni dalle unita' interne (ft, ft², ft³, kg, kg/ft, kg/ft², kg/ft³).</summary>
 public static class UnitUtils
 {
     private const double Ft = 0.3048, Ft2 = Ft * Ft, Ft3 = Ft2 * Ft;
@@ -75,7 +75,6 @@ public static class UnitUtils
     };
 
     public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
-    public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
 
     private static double Factor(ForgeTypeId unit) => unit is not null && _perInternal.TryGetValue(unit, out var factor)
         ? factor : throw new Exceptions.ArgumentException($"Unita' non gestita dallo stand-in: {unit}");
@@ -198,7 +197,6 @@ public class ParameterSet : IEnumerable
 {
     private readonly List<Parameter> _items;
     internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-    public int Size => _items.Count;
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
@@ -278,7 +276,6 @@ public class Definitions : IEnumerable<Definition>
 public class CategorySet : IEnumerable
 {
     private readonly List<Category> _items = new();
-    public int Size => _items.Count;
     public bool IsEmpty => _items.Count == 0;
     public bool Contains(Category category) => category is not null && _items.Any(c => c.Id == category.Id);
 
@@ -308,7 +305,7 @@ public class InstanceBinding : Binding
 }
 
 /// <summary>Parametri legati nel documento: ogni elemento di una categoria legata espone il parametro
-/// d'istanza. Insert/ReInsert/Remove richiedono una transazione e salvano una copia del legame (cambiare
+/// d'istanza. Insert/ReInsert richiedono una transazione e salvano una copia del legame (cambiare
 /// le categorie di un legame letto con get_Item vale solo dopo ReInsert); le definizioni condivise si
 /// riconoscono per GUID.</summary>
 public class BindingMap
@@ -318,7 +315,6 @@ public class BindingMap
 
     internal BindingMap(Document document) { _document = document; }
 
-    public int Size => _items.Count;
     public bool Contains(Definition key) => IndexOf(key) >= 0;
 
     /// <summary>Copia del legame della definizione, o null.</summary>
@@ -341,14 +337,6 @@ public class BindingMap
         if (i >= 0) _items[i] = (_items[i].Definition, CopyOf(item));
         else _items.Add((key, CopyOf(item)));
         return true;
-    }
-
-    public bool Remove(Definition key)
-    {
-        _document.RequireTransaction();
-        var i = IndexOf(key);
-        if (i >= 0) _items.RemoveAt(i);
-        return i >= 0;
     }
 
     internal IEnumerable<Definition> DefinitionsFor(Category category)

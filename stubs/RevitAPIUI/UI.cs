@@ -28,51 +28,27 @@ namespace Autodesk.Revit.UI
     public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
 
     /// <summary>Evento esterno. Con <see cref="Application"/> impostata, Raise esegue subito il gestore
-    /// (in modo sincrono, le eccezioni risalgono); altrimenti l'evento resta in attesa fino a <see cref="RunPending"/>.</summary>
+    /// (in modo sincrono, le eccezioni risalgono); altrimenti non c'e' applicazione su cui eseguirlo (Denied).</summary>
     public class ExternalEvent : IDisposable
     {
-        private static readonly List<ExternalEvent> _pending = new();
         private readonly IExternalEventHandler _handler;
         private bool _disposed;
 
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
 
-        /// <summary>Hook: l'applicazione passata ai gestori (null = gli eventi restano in attesa).</summary>
+        /// <summary>Hook: l'applicazione passata ai gestori (null = Raise rifiutato).</summary>
         public static UIApplication Application { get; set; }
-
-        public bool IsPending { get; private set; }
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new(handler ?? throw new ArgumentNullException(nameof(handler)));
 
         public ExternalEventRequest Raise()
         {
-            if (_disposed) return ExternalEventRequest.Denied;
-            if (Application is UIApplication app)
-            {
-                _handler.Execute(app);
-                return ExternalEventRequest.Accepted;
-            }
-            if (IsPending) return ExternalEventRequest.Pending;
-            IsPending = true;
-            lock (_pending) _pending.Add(this);
+            if (_disposed || Application is not UIApplication app) return ExternalEventRequest.Denied;
+            _handler.Execute(app);
             return ExternalEventRequest.Accepted;
         }
 
-        /// <summary>Hook: esegue con <see cref="Application"/> gli eventi in attesa; ne restituisce il numero.</summary>
-        public static int RunPending()
-        {
-            var app = Application ?? throw new InvalidOperationException("ExternalEvent.Application non impostata.");
-            List<ExternalEvent> events;
-            lock (_pending) { events = _pending.ToList(); _pending.Clear(); }
-            events.ForEach(e => { e.IsPending = false; e._handler.Execute(app); });
-            return events.Count;
-        }
-
-        public void Dispose()
-        {
-            _disposed = true;
-            lock (_pending) _pending.Remove(this);
-        }
+        public void Dispose() => _disposed = true;
     }
 
     public class ExternalCommandData
@@ -97,15 +73,11 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { (Document, Selection) = (document, new Selection.Selection()); }
         public Document Document { get; }
         public Selection.Selection Selection { get; }
-        /// <summary>Hook: gli ultimi elementi mostrati con <see cref="ShowElements"/>.</summary>
-        public IReadOnlyCollection<ElementId> ShownElementIds { get; private set; } = new List<ElementId>();
-
         /// <summary>ArgumentException (una Exceptions.ApplicationException) se l'insieme e' vuoto o ne manca qualcuno.</summary>
         public void ShowElements(ICollection<ElementId> elementIds)
         {
             if (elementIds is null || elementIds.Count == 0 || elementIds.Any(id => Document.GetElement(id) is null))
                 throw new Exceptions.ArgumentException("Nessun elemento da mostrare, o elementi assenti dal documento.");
-            ShownElementIds = elementIds.ToList();
         }
     }
 
@@ -141,10 +113,6 @@ namespace Autodesk.Revit.UI
             panels.Add(new RibbonPanel(panelName));
             return panels[^1];
         }
-
-        /// <summary>Hook: solleva <see cref="SelectionChanged"/> come farebbe Revit.</summary>
-        public void RaiseSelectionChanged(Document document, IEnumerable<ElementId> selectedIds)
-            => SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(document, new HashSet<ElementId>(selectedIds)));
 
         private List<RibbonPanel> Panels(string tabName) => tabName is not null && _tabs.TryGetValue(tabName, out var panels)
             ? panels : throw new Exceptions.ArgumentException($"Il tab '{tabName}' non esiste.");
@@ -200,47 +168,31 @@ namespace Autodesk.Revit.UI
         CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004,
     }
 
-    /// <summary>Dialogo che non blocca mai. Ogni Show e' registrato in <see cref="Shown"/>; lo Show d'istanza
-    /// restituisce il prossimo di <see cref="ScriptedResults"/> (Close a coda vuota), quello statico sempre
-    /// Close. Stato statico: i test che lo usano non vanno eseguiti in parallelo.</summary>
+    /// <summary>Dialogo che non blocca mai: ogni Show e' registrato in <see cref="Shown"/> e restituisce Close
+    /// (nessuna scelta dell'utente). Stato statico: i test che lo usano non vanno eseguiti in parallelo.</summary>
     public class TaskDialog
     {
-        private readonly Dictionary<TaskDialogCommandLinkId, string> _commandLinks = new();
-
         public TaskDialog(string title) { Title = title; }
 
         /// <summary>Hook: i dialoghi mostrati, in ordine.</summary>
         public static List<TaskDialog> Shown { get; } = new();
-        /// <summary>Hook: gli esiti dei prossimi Show d'istanza.</summary>
-        public static Queue<TaskDialogResult> ScriptedResults { get; } = new();
 
         public string Title { get; set; }
         public string MainInstruction { get; set; } = "";
         public string MainContent { get; set; } = "";
         public TaskDialogCommonButtons CommonButtons { get; set; }
-        /// <summary>Hook: i collegamenti aggiunti.</summary>
-        public IReadOnlyDictionary<TaskDialogCommandLinkId, string> CommandLinks => _commandLinks;
-        /// <summary>Hook: l'esito restituito da Show.</summary>
-        public TaskDialogResult Result { get; private set; }
 
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => _commandLinks[id] = mainContent;
+        /// <summary>Nessun collegamento da scegliere: Show restituisce sempre Close.</summary>
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) { }
 
         public TaskDialogResult Show()
         {
-            lock (Shown) return Record(this, ScriptedResults.Count > 0 ? ScriptedResults.Dequeue() : TaskDialogResult.Close);
+            lock (Shown) Shown.Add(this);
+            return TaskDialogResult.Close;
         }
 
         public static TaskDialogResult Show(string title, string mainInstruction)
-        {
-            lock (Shown) return Record(new TaskDialog(title) { MainInstruction = mainInstruction }, TaskDialogResult.Close);
-        }
-
-        private static TaskDialogResult Record(TaskDialog dialog, TaskDialogResult result)
-        {
-            dialog.Result = result;
-            Shown.Add(dialog);
-            return result;
-        }
+            => new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
     }
 }
 

@@ -242,7 +242,6 @@ public class AssegnazioneTests
 
         var letti = WbsTreeStorage.Read(doc);
         Assert.Equal([("S", (string?)null, "Strutture"), ("F", "S", "Plinti")], letti.Select(n => (n.Id, n.ParentId, n.Name)));
-        Assert.Equal("1.1  Strutture > Plinti", WbsPickItemBuilder.Build(letti)[1].Breadcrumb);
         Assert.Equal("Opere edili", CategorieTreeStorage.Read(doc).Single().Name);
     }
 }

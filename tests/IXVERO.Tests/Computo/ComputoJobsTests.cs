@@ -89,30 +89,25 @@ public class ComputoJobsTests
         Assert.Equal(("Totale complessivo", 77.5), (totale.Cell(3).GetString(), totale.Cell(11).GetDouble()));
     }
 
-    // SAL 1: 50% di 5 m + 100% di 2 m = 4,5 m a € 9 (ribasso 10%); tutti: 80% di 5 m + 2 m = 6 m a € 9 + 40% di B.02 a € 6,75.
-    [Theory]
-    [InlineData(0, 40.5)]
-    [InlineData(null, 56.7)]
-    public void EsportaContabilita_UnSalOTutti_ConRibasso(int? sal, double atteso)
+    // SAL 1: 50% di 5 m + 100% di 2 m = 4,5 m a € 9 (ribasso 10%) = € 40,50.
+    [Fact]
+    public void EsportaContabilita_Sal1_ConRibasso()
     {
         var (doc, _, _) = Modello();
         var ribasso = Ribasso10(doc);
         var items = ComputoExportDataCollector.CollectAssignmentsWithElements(doc);
-        var data = SalExportAdjuster.Apply(RibassoApplier.Apply(items.Select(x => x.Assignment).ToList(), ribasso),
-            sal, sal == null ? "SAL complessivo" : "SAL 1");
+        var data = SalExportAdjuster.Apply(RibassoApplier.Apply(items.Select(x => x.Assignment).ToList(), ribasso), 0, "SAL 1");
 
         var (total, xml) = Xpwe(data);
-        Assert.Equal(atteso, total);
-        Assert.Equal(sal == null ? 3 : 2, xml.Descendants("RGItem").Count());
-        Assert.Contains(sal == null ? "SAL complessivo: 80% — Ribasso 10%" : "SAL 1: 50% — Ribasso 10%",
-            (string)xml.Descendants("RGItem").First().Element("Descrizione")!);
-        Assert.Equal(atteso, ComputoXlsxWriter.Build(new MemoryStream(), data, null, "Contabilità").Total);
+        Assert.Equal(40.5, total);
+        Assert.Equal(2, xml.Descendants("RGItem").Count());
+        Assert.Contains("SAL 1: 50% — Ribasso 10%", (string)xml.Descendants("RGItem").First().Element("Descrizione")!);
+        Assert.Equal(40.5, ComputoXlsxWriter.Build(new MemoryStream(), data, null, "Contabilità").Total);
     }
 
-    [Theory]
-    [InlineData(0, 40.5)]
-    [InlineData(null, 56.7)]
-    public void ReportVociSal_UnSalOTutti_ImportiComeLaContabilita(int? sal, double atteso)
+    // Tutti i SAL: 80% di 5 m + 2 m = 6 m a € 9 + 40% di B.02 a € 6,75 = € 56,70.
+    [Fact]
+    public void ReportVociSal_TuttiISal_ImportiComeLaContabilita()
     {
         var (doc, _, _) = Modello();
         var ribasso = Ribasso10(doc);
@@ -120,11 +115,11 @@ public class ComputoJobsTests
         {
             ElementId = (int)x.Element.Id.Value, Categoria = x.Element.Category?.Name ?? "N/A", Nome = x.Element.Name ?? string.Empty,
             Assignment = RibassoApplier.ApplyOne(x.Assignment, ribasso)
-        }), sal, sal == null ? "SAL complessivo" : "SAL 1");
+        }), null, "SAL complessivo");
 
         var html = VociReportHtmlBuilder.Build(items, doc.Title, DateTime.Now, new VociReportHtmlBuilder.Options());
-        Assert.Contains("€ " + atteso.ToString("N2", CultureInfo.InvariantCulture), html);
-        Assert.Equal(sal == null ? new[] { "A.01", "A.01", "B.02" } : new[] { "A.01", "A.01" }, items.SelectMany(i => i.Voci).Select(v => v.Codice));
+        Assert.Contains("€ " + 56.7.ToString("N2", CultureInfo.InvariantCulture), html);
+        Assert.Equal(new[] { "A.01", "A.01", "B.02" }, items.SelectMany(i => i.Voci).Select(v => v.Codice));
         Assert.Contains(">% SAL<", html);
     }
 

@@ -29,7 +29,6 @@ public class CronoprogrammaTests
         var set = DateRangeSet.Parse("20250307-20250310; x ;20251301-20251302;20250301;20250301-20250303");
 
         Assert.Equal("20250301-20250303;20250307-20250310", set.ToStorage());
-        Assert.Equal(set.Ranges, DateRangeSet.Parse(set.ToStorage()).Ranges);
     }
 
     [Theory]

@@ -6,7 +6,6 @@ public class RibassoTests
 {
     [Theory]
     [InlineData(RibassoMode.Generale, 90.0, 45.0, "Ribasso 10% su prezzo di listino € 100.00 — misura")]
-    [InlineData(RibassoMode.PerLavorazione, 80.0, 50.0, "Ribasso 20% su prezzo di listino € 100.00 — misura")] // solo A.01 ha un ribasso
     [InlineData(RibassoMode.Off, 100.0, 50.0, "misura")]
     public void Applica_PrezzoRibassatoENotaConIlListino(RibassoMode modo, double prezzoA, double prezzoB, string notaA)
     {

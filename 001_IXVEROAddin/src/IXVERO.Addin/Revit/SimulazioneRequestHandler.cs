@@ -90,8 +90,8 @@ public class SimulazioneRequestHandler : IExternalEventHandler
         Window?.OnLoaded(range?.Start, range?.End, _elements.Count, _elements.Count(e => e.Inizio is not null));
     }
 
-    /// <summary>Legge gli elementi con voci e la loro data di completamento; restituisce
-    /// l'intervallo delle date SAL del modello (null se non ce ne sono).</summary>
+    /// <summary>Reads the elements with items and their completion date; returns the range of
+    /// the model's SAL dates (null when there are none).</summary>
     public (DateTime Start, DateTime End)? Load(Document doc)
     {
         var elements = new List<(long Id, DateTime? Inizio)>();
@@ -135,9 +135,9 @@ public class SimulazioneRequestHandler : IExternalEventHandler
         Window?.OnApplied(at, haveData, _elements.Count, noData, showIncomplete);
     }
 
-    /// <summary>Nasconde nella vista gli elementi non ancora completati a <paramref name="at"/>
-    /// (e quelli senza data se non vanno mostrati), rimostrando quelli nascosti da noi che
-    /// nel frattempo lo sono. Un errore annulla la transazione e risale al chiamante.</summary>
+    /// <summary>Hides in the view the elements not yet completed at <paramref name="at"/> (and
+    /// those without a date when they are not shown), showing again the ones we hid that are
+    /// no longer to be hidden. An error rolls the transaction back and reaches the caller.</summary>
     public void ApplyAt(Document doc, View view, DateTime at, bool showIncomplete)
     {
         if (_viewId is not null && _viewId != view.Id)

@@ -70,8 +70,8 @@ public class VisualizzazioneRequestHandler : IExternalEventHandler
         Window?.OnApplied(criterio, Apply(doc, view, criterio, settings));
     });
 
-    /// <summary>Colora la vista secondo il criterio, dopo aver tolto la colorazione precedente
-    /// di IXVERO, e ricorda gli elementi colorati sulla vista (transazione propria).</summary>
+    /// <summary>Colours the view by the criterion, after clearing IXVERO's previous colouring,
+    /// and records the coloured elements on the view (own transaction).</summary>
     public static VisualizzazioneResult Apply(Document doc, View view, VisualizzazioneCriterio criterio, VisualizzazioneSettings settings)
     {
         var phases = SalPhasesStorage.Read(doc);
@@ -139,8 +139,8 @@ public class VisualizzazioneRequestHandler : IExternalEventHandler
             : $"Ripristinati {restored} elementi nella vista '{view.Name}' (tolte solo le sostituzioni messe da IXVERO).");
     });
 
-    /// <summary>Toglie dalla vista le sostituzioni messe da IXVERO e ne cancella la traccia;
-    /// restituisce quanti elementi sono stati ripristinati.</summary>
+    /// <summary>Clears from the view the overrides IXVERO set and erases their record; returns
+    /// how many elements were restored.</summary>
     public static int Reset(Document doc, View view)
     {
         using var tx = new Transaction(doc, "IXVERO - Ripristina visualizzazione");

@@ -30,9 +30,6 @@ namespace IXVERO.Core.Cronoprogramma
             _ranges = ranges;
         }
 
-        /// <summary>Periodi ordinati e disgiunti.</summary>
-        public IReadOnlyList<(DateTime From, DateTime To)> Ranges => _ranges;
-
         public bool IsEmpty => _ranges.Count == 0;
 
         public DateTime? First => IsEmpty ? null : _ranges[0].From;
