@@ -186,11 +186,8 @@ public class ProjectInfo : Element { }
 /// <summary>Fase (in <see cref="Document.Phases"/> nell'ordine di aggiunta).</summary>
 public class Phase : Element { }
 
-/// <summary>Oggetto ospitante: facce laterali per <see cref="HostObjectUtils.GetSideFaces"/> (nessuna nello stand-in).</summary>
-public class HostObject : Element
-{
-    internal Dictionary<ShellLayerType, List<Face>> SideFaces { get; } = new();
-}
+/// <summary>Oggetto ospitante (parametro di <see cref="HostObjectUtils.GetSideFaces"/>).</summary>
+public class HostObject : Element { }
 
 /// <summary>Muro (categoria predefinita Muri).</summary>
 public class Wall : HostObject

@@ -163,9 +163,8 @@ public enum ShellLayerType { Exterior = 0, Interior = 1 }
 
 public static class HostObjectUtils
 {
-    /// <summary>Riferimenti alle facce laterali del lato indicato (nessuna se non ce ne sono).</summary>
-    public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side)
-        => hostObject.SideFaces.GetValueOrDefault(side, new List<Face>()).Select(f => new Reference(hostObject, f)).ToList();
+    /// <summary>Nessuna faccia laterale nello stand-in: elenco vuoto.</summary>
+    public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side) => new List<Reference>();
 }
 
 /// <summary>Id di un elemento del documento o di un modello collegato.</summary>
@@ -195,17 +194,15 @@ public class SpatialElementGeometryCalculator
         ?? throw new Exceptions.ArgumentException($"Locale {spatialElement.Id} non delimitato: geometria non calcolabile.");
 }
 
-/// <summary>Solido di un locale e sottofacce di contorno per faccia (hook: costruito dai test).</summary>
+/// <summary>Solido di un locale; nessuna sottofaccia di contorno nello stand-in.</summary>
 public class SpatialElementGeometryResults
 {
     private readonly Solid _geometry;
-    private readonly Dictionary<Face, List<SpatialElementBoundarySubface>> _subfaces = new();
 
     public SpatialElementGeometryResults(Solid geometry) { _geometry = geometry; }
     public Solid GetGeometry() => _geometry;
 
-    public IList<SpatialElementBoundarySubface> GetBoundaryFaceInfo(Face face)
-        => _subfaces.TryGetValue(face, out var list) ? list.ToList() : new List<SpatialElementBoundarySubface>();
+    public IList<SpatialElementBoundarySubface> GetBoundaryFaceInfo(Face face) => new List<SpatialElementBoundarySubface>();
 }
 
 /// <summary>Parte di contorno di un locale: l'elemento delimitante e la sua faccia (hook: costruibile).</summary>
