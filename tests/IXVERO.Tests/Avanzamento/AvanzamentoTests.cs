@@ -161,5 +161,11 @@ public class AvanzamentoTests
 
         handler.ApplyAt(doc, vista, D(3, 25), showIncomplete: true);
         Assert.Equal((false, false, false), (primo.IsHidden(vista), secondo.IsHidden(vista), incompleto.IsHidden(vista)));
+
+        // Un elemento nascosto dalla simulazione e poi eliminato non blocca le applicazioni successive.
+        handler.ApplyAt(doc, vista, D(3, 15), showIncomplete: false);
+        InTx(doc, () => doc.Delete(secondo.Id));
+        handler.ApplyAt(doc, vista, D(3, 25), showIncomplete: true);
+        Assert.False(incompleto.IsHidden(vista));
     }
 }

@@ -155,6 +155,7 @@ public class SimulazioneRequestHandler : IExternalEventHandler
                 target.Add(eid);
         }
 
+        _hiddenByUs.RemoveWhere(id => doc.GetElement(id) is null);
         var newlyHidden = target.Where(id => !_hiddenByUs.Contains(id) && !doc.GetElement(id).IsHidden(view)).ToList();
         var newlyVisible = _hiddenByUs.Where(id => !target.Contains(id)).ToList();
 

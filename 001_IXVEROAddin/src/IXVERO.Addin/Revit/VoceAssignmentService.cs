@@ -285,9 +285,9 @@ public static class VoceAssignmentService
             ElementDimensionReader.GetHeightFt(el, type),
             null,
             null,
-            ElementDimensionReader.GetNativeAreaFt2(el),
             null,
-            ElementDimensionReader.GetNativeVolumeFt3(el)) is null;
+            null,
+            null) is null;
     }
 
     /// <summary>
