@@ -356,6 +356,11 @@ namespace IXVERO.Addin.Views
                 MessageBox.Show(this, "Impossibile scrivere il file (è aperto in Excel?):\n\n" + ex.Message,
                     "Cronoprogramma di progetto", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Esportazione del cronoprogramma fallita:\n\n" + ex.Message,
+                    "Cronoprogramma di progetto", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();

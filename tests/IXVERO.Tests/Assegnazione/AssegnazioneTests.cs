@@ -69,6 +69,12 @@ public class AssegnazioneTests
         Assert.Equal(("A.01", "Intonaco civile", "mq", 12.5), (letta.Codice, letta.DesEstesa, letta.Um, letta.Prezzo));
         Assert.Equal(("A.01", "mq", 12.5, ""), (Txt(muro, "EP_Codice"), Txt(muro, "EP_UM"), Num(muro, "EP_PrezzoUnitario"), Txt(muro, "EP_Variante")));
         Assert.Equal(187.5, Num(muro, "EP_ImportoTotale"));   // 5 x 3 mq x 12.50
+
+        // La copia che porta la regola di quantità ha liste proprie: modificarla non cambia la voce.
+        var copia = voce.Copia();
+        copia.SalPercentuali.Add(50);
+        copia.SalDate.Add(new DateTime(2025, 3, 5));
+        Assert.Equal((0, 0), (voce.SalPercentuali.Count, voce.SalDate.Count));
     }
 
     [Fact]

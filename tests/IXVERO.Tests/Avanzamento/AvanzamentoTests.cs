@@ -101,6 +101,12 @@ public class AvanzamentoTests
         Assert.Equal(CronoprogrammaXlsxWriter.FullColor.Color.ToArgb(), ws.Cell(riga, 3).Style.Fill.BackgroundColor.Color.ToArgb());
         Assert.Equal(CronoprogrammaXlsxWriter.PartialColor.Color.ToArgb(), ws.Cell(riga, 4).Style.Fill.BackgroundColor.Color.ToArgb());
         Assert.Equal(XLFillPatternValues.None, ws.Cell(riga, 5).Style.Fill.PatternType);
+
+        // Un titolo lungo, con barra e parentesi quadre, non è un nome di foglio valido ma resta il titolo.
+        using var lungo = new MemoryStream();
+        CronoprogrammaXlsxWriter.Build(lungo, [], new TimeScale(ScaleUnit.Settimane, D(3, 5), 3), "Cronoprogramma di progetto 2025/2026 [lotto A]", null);
+        lungo.Position = 0;
+        Assert.Equal("Cronoprogramma di progetto 2025/2026 [lotto A]", new XLWorkbook(lungo).Worksheet(1).Cell(1, 1).GetString());
     }
 
     [Fact]

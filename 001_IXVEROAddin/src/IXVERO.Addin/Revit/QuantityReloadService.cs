@@ -4,7 +4,7 @@ using IXVERO.Core.Computo;
 
 namespace IXVERO.Addin.Revit;
 
-/// <summary>Un elemento il cui importo EP_ImportoTotale è cambiato con l'aggiornamento delle quantità.</summary>
+/// <summary>Un elemento il cui importo EP_ImportoTotale (sulle informazioni di progetto, la somma degli EP_ImportoTotale_n) è cambiato con l'aggiornamento delle quantità.</summary>
 public class RollupUpdateResult
 {
     public long ElementId { get; set; }
@@ -48,6 +48,7 @@ public static class QuantityReloadService
         return results;
     }
 
-    private static double Importo(Element el) =>
-        el.LookupParameter(ImportoParam) is { StorageType: StorageType.Double } p ? p.AsDouble() : 0.0;
+    private static double Importo(Element el) => el is ProjectInfo
+        ? Enumerable.Range(1, int.MaxValue - 1).Select(n => el.LookupParameter($"{ImportoParam}_{n}")).TakeWhile(q => q is not null).Sum(q => q!.AsDouble())
+        : el.LookupParameter(ImportoParam) is { StorageType: StorageType.Double } p ? p.AsDouble() : 0.0;
 }

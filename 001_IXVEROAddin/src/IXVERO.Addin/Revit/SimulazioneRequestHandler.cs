@@ -55,12 +55,14 @@ public class SimulazioneRequestHandler : IExternalEventHandler
     /// the active view — coalesced so a fast drag never queues more than one pending apply.</summary>
     public void RequestApply(DateTime at, bool showIncomplete)
     {
-        _latest = (at, showIncomplete);
+        lock (_latestLock) _latest = (at, showIncomplete);
         if (Interlocked.Exchange(ref _applyQueued, 1) == 0)
             Enqueue(app =>
             {
                 Interlocked.Exchange(ref _applyQueued, 0);
-                Apply(app, _latest.at, _latest.showIncomplete);
+                (DateTime at, bool showIncomplete) latest;
+                lock (_latestLock) latest = _latest;
+                Apply(app, latest.at, latest.showIncomplete);
             });
     }
 
@@ -73,6 +75,7 @@ public class SimulazioneRequestHandler : IExternalEventHandler
     });
 
     private (DateTime at, bool showIncomplete) _latest;
+    private readonly object _latestLock = new();
     private int _applyQueued;
 
     private void Enqueue(Action<UIApplication> action)

@@ -283,6 +283,7 @@ public partial class GestisciVociWindow : Window
 
         var (selectionDuplicates, otherElements) = FindIdentical(oldCodice, voce.Variante, r);
         var total = selectionDuplicates.Count + otherElements.Count;
+        var vociIdentiche = selectionDuplicates.Count + otherElements.Sum(o => o.Item2.Count(v => string.Equals(v.Codice, oldCodice, StringComparison.Ordinal)));
         var applyToAll = false;
 
         if (total > 0)
@@ -292,7 +293,7 @@ public partial class GestisciVociWindow : Window
                 $"({selectionDuplicates.Count} nella selezione corrente, {otherElements.Count} nel resto del modello).\n\n" +
                 $"Applicare la modifica a tutte le voci identiche assegnate oppure solo a quella dell'elemento selezionato ({r.ElementLabel})?",
                 "Applica modifica",
-                new[] { $"Tutte le voci identiche ({total + 1})", "Solo questa", "Annulla" })
+                new[] { $"Tutte le voci identiche ({vociIdentiche + 1})", "Solo questa", "Annulla" })
             { Owner = this };
             if (dlg.ShowDialog() != true || dlg.SelectedOption is null or "Annulla") return;
             applyToAll = dlg.SelectedOption != "Solo questa";
@@ -341,7 +342,7 @@ public partial class GestisciVociWindow : Window
         RefreshList();
         RowsListView.SelectedIndex = selected;
 
-        int appliedCount = applyToAll ? total + 1 : 1;
+        int appliedCount = applyToAll ? vociIdentiche + 1 : 1;
         StatusTextBlock.Text = $"Modifiche applicate a {appliedCount} voce/i"
             + (addedFromOtherElements > 0 ? $" ({addedFromOtherElements} elementi fuori selezione aggiunti all'elenco)" : string.Empty)
             + ". Premi 'Salva tutte le modifiche' per confermare.";

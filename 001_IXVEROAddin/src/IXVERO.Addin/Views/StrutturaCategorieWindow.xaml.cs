@@ -65,6 +65,7 @@ public partial class StrutturaCategorieWindow : Window
         catch (Exception ex)
         {
             t.RollBack();
+            _nodes = CategorieTreeStorage.Read(_doc);
             MessageBox.Show("Salvataggio della struttura categorie fallito:\n\n" + ex.Message, "Struttura Categorie", MessageBoxButton.OK, MessageBoxImage.Error);
             return false;
         }

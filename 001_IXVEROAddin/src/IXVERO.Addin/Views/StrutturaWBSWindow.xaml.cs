@@ -71,6 +71,7 @@ public partial class StrutturaWBSWindow : Window
         catch (Exception ex)
         {
             t.RollBack();
+            _nodes = WbsTreeStorage.Read(_doc);
             MessageBox.Show("Salvataggio della struttura WBS fallito:\n\n" + ex.Message, "Struttura WBS", MessageBoxButton.OK, MessageBoxImage.Error);
             return false;
         }

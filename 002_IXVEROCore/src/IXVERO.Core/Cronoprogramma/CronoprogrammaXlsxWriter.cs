@@ -19,7 +19,7 @@ namespace IXVERO.Core.Cronoprogramma
         public static void Build(Stream stream, IReadOnlyList<CronoRow> rows, TimeScale scale, string title, string? note)
         {
             using var workbook = new XLWorkbook();
-            var ws = workbook.Worksheets.Add(title);
+            var ws = workbook.Worksheets.Add(new string(title.Where(c => ":\\/?*[]".IndexOf(c) < 0).Take(31).ToArray()));
             ws.Cell(1, 1).Value = title;
             ws.Cell(1, 1).Style.Font.Bold = true;
             ws.Cell(1, 1).Style.Font.FontSize = 14;

@@ -90,6 +90,13 @@ namespace IXVERO.Core.Prezzario
             }
         }
 
-        public VoceEP Copia() => (VoceEP)MemberwiseClone();
+        public VoceEP Copia()
+        {
+            var copia = (VoceEP)MemberwiseClone();
+            copia.MisurazioneParams = new List<string>(MisurazioneParams);
+            copia.SalPercentuali = new List<double>(SalPercentuali);
+            copia.SalDate = new List<DateTime?>(SalDate);
+            return copia;
+        }
     }
 }

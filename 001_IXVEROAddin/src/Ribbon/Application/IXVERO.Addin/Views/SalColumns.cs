@@ -163,6 +163,7 @@ public static partial class SalColumns
             string wanted = index < row.Voce.SalDate.Count ? SalDates.ToInput(row.Voce.SalDate[index]) : string.Empty;
             if (box.Text != wanted) box.Text = wanted;
             box.ClearValue(Control.BorderBrushProperty); // via l'avviso "data non valida"
+            box.ClearValue(FrameworkElement.ToolTipProperty);
         }
 
         var totale = FindAll<TextBlock>(item).FirstOrDefault(t => t.Name == "TotaleText");
@@ -186,6 +187,7 @@ public static partial class SalColumns
             return;
         }
         box.ClearValue(Control.BorderBrushProperty);
+        box.ClearValue(FrameworkElement.ToolTipProperty);
         SalDates.PadTo(row.Voce.SalDate, index + 1);
         if (row.Voce.SalDate[index] != parsed)
         {
