@@ -5,8 +5,8 @@ using System.Linq;
 namespace IXVERO.Core.Prezzario
 {
     /// <summary>
-    /// Cantiere nel tempo (REQ-012): puro e senza Revit per restare testabile
-    /// (REVIT-BUILD-RULE). Date locali date-only: il confronto usa solo la parte
+    /// Cantiere nel tempo: puro e senza Revit per restare testabile.
+    /// Date locali date-only: il confronto usa solo la parte
     /// data, così l'ora di lavoro non sposta un elemento da domani a oggi.
     /// </summary>
     public static class ConstructionTimeline

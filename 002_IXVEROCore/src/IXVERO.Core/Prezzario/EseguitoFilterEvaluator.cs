@@ -5,8 +5,8 @@ namespace IXVERO.Core.Prezzario
 {
     /// <summary>
     /// Valutazione puramente logica dello stato "Eseguito" degli elementi per la
-    /// selezione guidata del Picker (REQ-009). Isolata da Revit per essere
-    /// unit-testabile (REVIT-BUILD-RULE).
+    /// selezione guidata del Picker. Isolata da Revit per essere
+    /// unit-testabile.
     /// </summary>
     public static class EseguitoFilterEvaluator
     {

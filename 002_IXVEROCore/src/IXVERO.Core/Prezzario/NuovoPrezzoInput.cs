@@ -8,7 +8,7 @@ namespace IXVERO.Core.Prezzario
     /// <summary>
     /// Input grezzo del form "Nuovo Prezzo" (dal Picker Tariffe): stringhe come
     /// escono dai campi, così la validazione è puramente logica e testabile senza
-    /// Revit (REQ-010, REVIT-BUILD-RULE). Percentuali in 0-100, come nei documenti.
+    /// Revit. Percentuali in 0-100, come nei documenti.
     /// </summary>
     public sealed class NuovoPrezzoInput
     {

@@ -6,8 +6,8 @@ using System.Linq;
 namespace IXVERO.Core.Prezzario
 {
     /// <summary>
-    /// Codec puro delle date di SAL (REQ-012) senza Revit per restare testabile
-    /// (REVIT-BUILD-RULE). Le date locali sono date-only: l'ora non si salva e
+    /// Codec puro delle date di SAL senza Revit per restare testabile.
+    /// Le date locali sono date-only: l'ora non si salva e
     /// non partecipa ai confronti, così il cantiere non "slitta" di giorno.
     /// </summary>
     public static class SalDates

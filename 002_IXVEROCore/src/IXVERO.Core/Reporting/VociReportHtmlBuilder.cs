@@ -8,7 +8,7 @@ using IXVERO.Core.Computo;
 namespace IXVERO.Core.Reporting
 {
     /// <summary>
-    /// Rapporto per-elemento delle voci di elenco prezzi assegnate (REQ-011).
+    /// Rapporto per-elemento delle voci di elenco prezzi assegnate.
     ///
     /// Le voci vivono già nel modello nella stessa forma dell'export computo;
     /// questo builder le impagina in HTML standalone — una card per elemento
