@@ -75,10 +75,10 @@ namespace IXVERO.Core.Computo
             int levels = Math.Min(a.code.Length, b.code.Length);
             for (int i = 0; i < levels; i++)
             {
-                int byWbs = a.code[i].CompareTo(b.code[i]);
-                if (byWbs != 0)
+                int byLevel = a.code[i].CompareTo(b.code[i]);
+                if (byLevel != 0)
                 {
-                    return byWbs;
+                    return byLevel;
                 }
             }
             if (a.code.Length != b.code.Length)

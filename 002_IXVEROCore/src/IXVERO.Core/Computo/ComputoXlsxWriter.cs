@@ -17,7 +17,7 @@ public static class ComputoXlsxWriter
         { "N.", "Tariffa", "Designazione dei lavori", "U.M.", "Par.ug.", "Lung.", "Larg.", "H/peso", "Quantita'", "Prezzo unitario", "Importo" };
 
     /// <summary>Ritorna (numero di misurazioni senza quantità netta, lasciate fuori, importo totale).</summary>
-    public static (int MeasuredItems, double Total) Build(
+    public static (int SkippedItems, double Total) Build(
         Stream output, IReadOnlyList<AssignmentInput> assignments, string? structureMode, string worksheetName)
     {
         var table = new XlsxTable(worksheetName, worksheetName, Headers);

@@ -32,7 +32,7 @@ public static class ComputoXpweBuilder
     /// Se forniti, iniettano le entry PweDGWBSItem/DGSuperCategorieItem corrispondenti ai nodi
     /// realmente referenziati, così CODICEWBS/IDSpCat/etc. risolvono davvero.
     /// </summary>
-    public static (int MeasuredItems, double Total) Build(
+    public static (int SkippedItems, double Total) Build(
         Stream templateStream,
         Stream outputStream,
         IReadOnlyList<AssignmentInput> assignments,
@@ -57,36 +57,36 @@ public static class ComputoXpweBuilder
         // Modalità WBS: calcola i codici dell'albero utente e indicizza i nodi per codice;
         // l'entry PweDGWBSItem viene creata per ogni nodo referenziato da almeno un VCItem.
         Dictionary<string, string>? wbsCodes = null;
-        Dictionary<string, TreeNode>? wbsById = null;
+        Dictionary<string, TreeNode>? wbsByCode = null;
         if (structureMode == "wbs" && wbsNodes != null && wbsNodes.Count > 0)
         {
             wbsCodes = TreeOperations.ComputeCodes(wbsNodes);
-            wbsById = wbsNodes.ToDictionary(n => wbsCodes[n.Id], n => n);
+            wbsByCode = wbsNodes.ToDictionary(n => wbsCodes[n.Id], n => n);
         }
 
         // Modalità categorie: nodi indicizzati per codice e per id.
         Dictionary<string, string>? catCodes = null;
+        Dictionary<string, TreeNode>? catByCode = null;
         Dictionary<string, TreeNode>? catById = null;
-        Dictionary<string, TreeNode>? catByIdAlso = null;
         if (structureMode == "categorie" && categorieNodes != null && categorieNodes.Count > 0)
         {
             catCodes = TreeOperations.ComputeCodes(categorieNodes);
-            catById = categorieNodes.ToDictionary(n => catCodes[n.Id], n => n);
-            catByIdAlso = categorieNodes.ToDictionary(n => n.Id, n => n);
+            catByCode = categorieNodes.ToDictionary(n => catCodes[n.Id], n => n);
+            catById = categorieNodes.ToDictionary(n => n.Id, n => n);
         }
 
-        var voceId = new Dictionary<string, int>();      // nodeId → ID in PweDGSuperCategorie (IDSpCat)
-        var parentId = new Dictionary<string, int>();    // nodeId → ID in PweDGCategorie (IDCat)
-        var childId = new Dictionary<string, int>();     // nodeId → ID in PweDGSubCategorie (IDSbCat)
+        var superCategoriaIds = new Dictionary<string, int>(); // nodeId → ID in PweDGSuperCategorie (IDSpCat)
+        var categoriaIds = new Dictionary<string, int>();      // nodeId → ID in PweDGCategorie (IDCat)
+        var subCategoriaIds = new Dictionary<string, int>();   // nodeId → ID in PweDGSubCategorie (IDSbCat)
         var usedWbsNodes = new Dictionary<string, TreeNode>(); // nodi WBS effettivamente referenziati (per dedup)
         int nextVc = 1;
-        int measured = 0;
+        int skippedItems = 0;
         double total = 0.0;
         foreach (var g in groups)
         {
             var v = g.Voce;
             var (misure, qty, skipped) = BuildMisure(g.Items);
-            measured += skipped;
+            skippedItems += skipped;
             total += ComputoTotals.VoceAmount(qty, v.Prezzo);
 
             string wbsCode = "";
@@ -94,27 +94,27 @@ public static class ComputoXpweBuilder
             string idCat = "";
             string idSbCat = "";
 
-            if (wbsById != null)
+            if (wbsByCode != null)
             {
                 // Modalità WBS: CODICEWBS = codice del nodo referenziato dal prefisso della categoria.
                 var prefix = ExtractCodePrefix(v.Categoria);
-                if (prefix != null && wbsById.TryGetValue(prefix, out var n))
+                if (prefix != null && wbsByCode.TryGetValue(prefix, out var n))
                 {
                     wbsCode = prefix;
                     usedWbsNodes[prefix] = n;
                 }
             }
-            else if (catById != null && catByIdAlso != null)
+            else if (catByCode != null && catById != null)
             {
                 // Modalità Categorie: il prefisso di CategoriaFissa individua la foglia, la cui catena
                 // di antenati popola IDSpCat/IDCat/IDSbCat.
                 var prefix = ExtractCodePrefix(v.CategoriaFissa);
-                if (prefix != null && catById.TryGetValue(prefix, out var leafNode))
+                if (prefix != null && catByCode.TryGetValue(prefix, out var leafNode))
                 {
-                    var (lvSp, lvCat, lvSbCat) = ResolveCategoryChain(leafNode, catByIdAlso);
-                    if (lvSp != null) idSpCat = GetOrAssignId(voceId, lvSp.Id).ToString(CultureInfo.InvariantCulture);
-                    if (lvCat != null) idCat = GetOrAssignId(parentId, lvCat.Id).ToString(CultureInfo.InvariantCulture);
-                    if (lvSbCat != null) idSbCat = GetOrAssignId(childId, lvSbCat.Id).ToString(CultureInfo.InvariantCulture);
+                    var (lvSp, lvCat, lvSbCat) = ResolveCategoryChain(leafNode, catById);
+                    if (lvSp != null) idSpCat = GetOrAssignId(superCategoriaIds, lvSp.Id).ToString(CultureInfo.InvariantCulture);
+                    if (lvCat != null) idCat = GetOrAssignId(categoriaIds, lvCat.Id).ToString(CultureInfo.InvariantCulture);
+                    if (lvSbCat != null) idSbCat = GetOrAssignId(subCategoriaIds, lvSbCat.Id).ToString(CultureInfo.InvariantCulture);
                 }
             }
 
@@ -136,14 +136,14 @@ public static class ComputoXpweBuilder
 
         // Inietta le entry di dizionario delle gerarchie nella sezione corrispondente
         // (rebuild completo: rimuove eventuali entry pre-esistenti per evitare duplicati su re-export).
-        if (wbsById != null && wbsNodes != null && usedWbsNodes.Count > 0)
+        if (wbsByCode != null && wbsNodes != null && usedWbsNodes.Count > 0)
             WriteWbsDictionary(doc, wbsNodes, wbsCodes!, usedWbsNodes.Values.ToList());
 
-        if (catByIdAlso != null)
+        if (catById != null)
         {
-            WriteFlatCategoryTable(doc, "PweDGSuperCategorie", "DGSuperCategorieItem", voceId, catByIdAlso);
-            WriteFlatCategoryTable(doc, "PweDGCategorie", "DGCategorieItem", parentId, catByIdAlso);
-            WriteFlatCategoryTable(doc, "PweDGSubCategorie", "DGSubCategorieItem", childId, catByIdAlso);
+            WriteFlatCategoryTable(doc, "PweDGSuperCategorie", "DGSuperCategorieItem", superCategoriaIds, catById);
+            WriteFlatCategoryTable(doc, "PweDGCategorie", "DGCategorieItem", categoriaIds, catById);
+            WriteFlatCategoryTable(doc, "PweDGSubCategorie", "DGSubCategorieItem", subCategoriaIds, catById);
         }
 
         // Serializzazione senza prologo XML e senza a capo aggiunti: solo istruzioni di
@@ -159,7 +159,7 @@ public static class ComputoXpweBuilder
                 if (node is XProcessingInstruction || node is XElement)
                     node.WriteTo(w);
 
-        return (measured, total);
+        return (skippedItems, total);
     }
 
     /// <summary>Ottiene l'ID per un nodeId, o lo genera se non ancora assegnato.</summary>
@@ -214,17 +214,17 @@ public static class ComputoXpweBuilder
                 new XElement("Flags", 0)));
 
             // Una riga per ogni detrazione, con parti uguali -1 e l'area come lunghezza.
-            foreach (var window in lines.Deductions)
+            foreach (var deduction in lines.Deductions)
             {
                 rows.Add(new XElement("RGItem",
                     new XAttribute("ID", nextVw++),
                     new XElement("IDVV", IDVV),
-                    new XElement("Descrizione", window.Label),
+                    new XElement("Descrizione", deduction.Label),
                     new XElement("PartiUguali", "-1"),
-                    new XElement("Lunghezza", FmtNum(window.AreaM2)),
+                    new XElement("Lunghezza", FmtNum(deduction.AreaM2)),
                     new XElement("Larghezza", ""),
                     new XElement("HPeso", ""),
-                    new XElement("Quantita", FmtNum(window.Quantity)),
+                    new XElement("Quantita", FmtNum(deduction.Quantity)),
                     new XElement("Flags", 0)));
             }
 

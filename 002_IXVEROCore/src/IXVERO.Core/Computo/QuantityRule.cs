@@ -71,7 +71,7 @@ namespace IXVERO.Core.Computo
         /// reads "n.d." when it cannot be computed.</summary>
         public string Describe(ElementMeasures m, string um)
         {
-            CultureInfo invariant = CultureInfo.GetCultureInfo("it-IT");
+            CultureInfo it = CultureInfo.GetCultureInfo("it-IT");
 
             double? q = Compute(m);
             string baseName = Base == QuantityBase.Parametro
@@ -88,26 +88,26 @@ namespace IXVERO.Core.Computo
                     : Base == QuantityBase.Volume ? m.VolumeM3
                     : Base == QuantityBase.Sviluppo ? m.SviluppoM : m.ParamValue;
                 termini.Add(baseName + " " + (baseValue.HasValue
-                    ? baseValue.Value.ToString("0.####", invariant) : "n.d."));
+                    ? baseValue.Value.ToString("0.####", it) : "n.d."));
             }
             if (Math.Abs(Coef1 - 1.0) > 1e-12 || Base == QuantityBase.Manuale)
             {
-                termini.Add(Coef1.ToString("0.####", invariant)
+                termini.Add(Coef1.ToString("0.####", it)
                     + (Coef1Label.Length > 0 ? " (" + Coef1Label + ")" : string.Empty));
             }
             if (Math.Abs(Coef2 - 1.0) > 1e-12)
             {
-                termini.Add(Coef2.ToString("0.####", invariant)
+                termini.Add(Coef2.ToString("0.####", it)
                     + (Coef2Label.Length > 0 ? " (" + Coef2Label + ")" : string.Empty));
             }
             string formula = string.Join(" x ", termini);
             if (Math.Abs(SfridoPercent) > 1e-12)
             {
-                formula += " +" + SfridoPercent.ToString("0.##", invariant) + "%";
+                formula += " +" + SfridoPercent.ToString("0.##", it) + "%";
             }
             return q == null
                 ? formula + " = n.d."
-                : (formula + " = " + q.Value.ToString("0.##", invariant) + " " + um).TrimEnd();
+                : (formula + " = " + q.Value.ToString("0.##", it) + " " + um).TrimEnd();
         }
 
         public string Serialize()

@@ -25,7 +25,7 @@ namespace IXVERO.Core.Cronoprogramma
     public static class AvanzamentoEsecuzione
     {
         /// <summary>Periodo effettivo (date di chiusura) di una voce: intervallo da fine precedente a fine corrente.</summary>
-        public static DateRangeSet VociPeriod(AvanzamentoVoce voce)
+        public static DateRangeSet VocePeriod(AvanzamentoVoce voce)
         {
             var result = DateRangeSet.Empty;
             DateTime? prec = null;
@@ -50,7 +50,7 @@ namespace IXVERO.Core.Cronoprogramma
             var result = new Dictionary<string, DateRangeSet>();
             foreach (var v in voci)
             {
-                var p = VociPeriod(v);
+                var p = VocePeriod(v);
                 if (p.IsEmpty) continue;
                 foreach (var nid in WbsNodeMatcher.Resolve(nodes, new[] { v.Categoria }))
                     result[nid] = result.TryGetValue(nid, out var e) ? e.Union(p) : p;

@@ -48,9 +48,9 @@ namespace IXVERO.Core.Cronoprogramma
             foreach (var row in rows)
             {
                 ws.Cell(r, 1).Value = row.Code;
-                var name = ws.Cell(r, 2);
-                name.Value = row.Name;
-                name.Style.Alignment.Indent = row.Depth;
+                var nameCell = ws.Cell(r, 2);
+                nameCell.Value = row.Name;
+                nameCell.Style.Alignment.Indent = row.Depth;
                 if (row.HasChildren) ws.Range(r, 1, r, 2).Style.Font.Bold = true;
 
                 for (int c = 0; c < scale.Count; c++)

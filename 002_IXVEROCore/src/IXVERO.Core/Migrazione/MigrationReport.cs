@@ -51,7 +51,7 @@ public sealed class MigrationReport
     public List<VoceVariation> PerVoce()
     {
         var map = new Dictionary<string, VoceVariation>(StringComparer.Ordinal);
-        VoceVariation Get(MigrationLine i) => map.TryGetValue(i.Codice, out var v) ? v : (map[i.Codice] = new VoceVariation { Codice = i.Codice, Descrizione = i.Descrizione, Um = i.Um, Prezzo = i.Prezzo });
+        VoceVariation Get(MigrationLine line) => map.TryGetValue(line.Codice, out var v) ? v : (map[line.Codice] = new VoceVariation { Codice = line.Codice, Descrizione = line.Descrizione, Um = line.Um, Prezzo = line.Prezzo });
         foreach (var l in Elements.SelectMany(e => e.SourceLines)) { var v = Get(l); v.QuantitaSorgente += l.Quantita ?? 0; v.ImportoSorgente += l.Importo; }
         foreach (var l in Elements.SelectMany(e => e.TargetLines).Concat(OtherTargetLines)) { var v = Get(l); v.QuantitaAggiornata += l.Quantita ?? 0; v.ImportoAggiornato += l.Importo; }
         foreach (var v in map.Values) { v.QuantitaSorgente = Rounding.ToCents(v.QuantitaSorgente); v.QuantitaAggiornata = Rounding.ToCents(v.QuantitaAggiornata); v.ImportoSorgente = Rounding.ToCents(v.ImportoSorgente); v.ImportoAggiornato = Rounding.ToCents(v.ImportoAggiornato); }

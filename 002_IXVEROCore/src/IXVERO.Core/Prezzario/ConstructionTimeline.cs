@@ -21,20 +21,20 @@ namespace IXVERO.Core.Prezzario
         /// voce o voci non collegate a una SAL → <c>null</c> (elemento "bianco").
         /// </summary>
         public static DateTime? ElementCompletion(
-            IEnumerable<(IReadOnlyList<double> CumulativeSal, IReadOnlyList<DateTime?> SalDates)> voci)
+            IEnumerable<(IReadOnlyList<double> SalPercentuali, IReadOnlyList<DateTime?> SalDates)> voci)
         {
             DateTime? best = null;
             bool any = false;
 
-            foreach (var (cumulative, dates) in voci)
+            foreach (var (salPercentuali, dates) in voci)
             {
                 any = true;
                 DateTime? completedAt = null;
-                double cum = 0.0;
-                for (int i = 0; i < cumulative.Count; i++)
+                double cumulative = 0.0;
+                for (int i = 0; i < salPercentuali.Count; i++)
                 {
-                    cum += cumulative[i];
-                    if (cum >= 100.0 - CompletedTolerance)
+                    cumulative += salPercentuali[i];
+                    if (cumulative >= 100.0 - CompletedTolerance)
                     {
                         completedAt = i < dates.Count ? dates[i] : null;
                         break;

@@ -15,7 +15,7 @@ namespace IXVERO.Core.Prezzario
         /// <summary>Splitter dedicato voci personalizzate: filtro in combo + badge nel picker.</summary>
         public const string NomePrezzario = "Prezzi personalizzati";
 
-        private const int MaxDesBreve = 100;
+        private const int MaxDesRidotta = 100;
 
         public string Codice { get; set; } = string.Empty;
         public string Um { get; set; } = string.Empty;
@@ -72,8 +72,8 @@ namespace IXVERO.Core.Prezzario
             if (desRidotta.Length == 0)
             {
                 string primaRiga = desEstesa.Split('\n')[0].Trim();
-                desRidotta = primaRiga.Length > MaxDesBreve
-                    ? primaRiga.Substring(0, MaxDesBreve - 3) + "..."
+                desRidotta = primaRiga.Length > MaxDesRidotta
+                    ? primaRiga.Substring(0, MaxDesRidotta - 3) + "..."
                     : primaRiga;
             }
 

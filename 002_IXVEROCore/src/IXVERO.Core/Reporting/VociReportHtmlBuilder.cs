@@ -47,7 +47,7 @@ namespace IXVERO.Core.Reporting
             double grandTotal = IXVERO.Core.Computo.ComputoTotals.Total(ordered.SelectMany(i => i.Voci
                 .Select(v => (v.Codice, v.Quantita, v.Prezzo))));
 
-            string period = generatedAt.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+            string generatedAtText = generatedAt.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
             string cards = ordered.Count > 0
                 ? string.Concat(ordered.Select(i => BuildElementCard(i, showSal)))
                 : "<div class=\"empty-state\">" + TextEscaping.Escape(options.EmptyMessage) + "</div>";
@@ -85,7 +85,7 @@ namespace IXVERO.Core.Reporting
   </footer>
 </div>
 ",
-                TextEscaping.Escape(options.Eyebrow), headingEsc, fileEsc, period, periodPart,
+                TextEscaping.Escape(options.Eyebrow), headingEsc, fileEsc, generatedAtText, periodPart,
                 elementCount, Money(grandTotal), stats, cards, fileEsc);
 
             return "<!DOCTYPE html><html lang=\"it\"><head><meta charset=\"utf-8\"><title>" +
@@ -155,20 +155,20 @@ footer { margin-top: 40px; padding-top: 20px; border-top: 1px solid var(--border
             foreach (var v in item.Voci)
             {
                 // Sotto-nota in grigio sotto il testo della cella.
-                string miurNota = string.IsNullOrEmpty(v.MisurazioneNota) ? string.Empty :
+                string misurazioneNota = string.IsNullOrEmpty(v.MisurazioneNota) ? string.Empty :
                     "<div style=\"color:var(--text-muted);font-size:11.5px;margin-top:2px;\">" +
                     TextEscaping.Escape(v.MisurazioneNota) + "</div>";
-                string wbsFissa = string.IsNullOrEmpty(v.CategoriaFissa) ? string.Empty :
+                string categoriaFissaNota = string.IsNullOrEmpty(v.CategoriaFissa) ? string.Empty :
                     "<div style=\"color:var(--text-muted);font-size:11.5px;margin-top:2px;\">Categorie: " +
                     TextEscaping.Escape(v.CategoriaFissa) + "</div>";
                 rows.Append(
                     "<tr><td class=\"mono\">" + TextEscaping.Escape(v.Codice) + "</td>" +
-                    "<td>" + TextEscaping.Escape(v.Descrizione) + miurNota + "</td>" +
+                    "<td>" + TextEscaping.Escape(v.Descrizione) + misurazioneNota + "</td>" +
                     "<td>" + TextEscaping.Escape(v.Um) + "</td>" +
                     (showSal ? "<td class=\"num\">" + NumOrDash(v.SalPercent, 0) + "%</td>" : string.Empty) +
                     "<td class=\"num\">" + NumOrDash(v.Quantita, 4) + "</td>" +
                     "<td class=\"num\">€ " + Money(v.Prezzo) + "</td>" +
-                    "<td>" + TextEscaping.Escape(v.WbsPath) + wbsFissa + "</td>" +
+                    "<td>" + TextEscaping.Escape(v.WbsPath) + categoriaFissaNota + "</td>" +
                     "<td class=\"num\">€ " + Money(v.Importo) + "</td></tr>");
             }
 

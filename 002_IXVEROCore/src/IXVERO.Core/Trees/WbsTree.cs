@@ -199,10 +199,10 @@ public static class TreeOperations
         int otherEnd = SubtreeEndIndex(nodes, otherStart);
         var other = nodes.Skip(otherStart).Take(otherEnd - otherStart + 1).ToList();
 
-        int firstStart = Math.Min(mineStart, otherStart);
-        int firstEnd = Math.Max(mineEnd, otherEnd);
-        var prefix = nodes.Take(firstStart).ToList();
-        var suffix = nodes.Skip(firstEnd + 1).ToList();
+        int spanStart = Math.Min(mineStart, otherStart);
+        int spanEnd = Math.Max(mineEnd, otherEnd);
+        var prefix = nodes.Take(spanStart).ToList();
+        var suffix = nodes.Skip(spanEnd + 1).ToList();
 
         var newNodes = new List<TreeNode>(nodes.Count);
         newNodes.AddRange(prefix);
