@@ -49,8 +49,7 @@ namespace IXVERO.Core.Computo
                     ? (volumeDeductions ?? new List<WindowDeduction>())
                     : new List<WindowDeduction>();
 
-            MeasurementLines lines = MeasurementRows.Compute(breakdown, complete, deductions);
-            return lines.Net;
+            return MeasurementRows.Compute(breakdown, complete, deductions).Net;
         }
     }
 }

@@ -93,14 +93,14 @@ namespace IXVERO.Core.Computo
             if (LengthUm.Contains(normalized))
             {
                 bool complete = lengthFt.HasValue; // Lung magnitude expressed in metres
-                var unit = new QuantityBreakdown
+                var lengthBreakdown = new QuantityBreakdown
                 {
                     ParUg = 1.0,
                     Lung = ToMeters(lengthFt),
                     Larg = null,
                     HPeso = null,
                 };
-                return (unit, complete);
+                return (lengthBreakdown, complete);
             }
 
             var fixedBreakdown = new QuantityBreakdown
@@ -112,7 +112,7 @@ namespace IXVERO.Core.Computo
 
         private static double? ToMeters(double? valueFt)
         {
-            return valueFt.HasValue ? Units.FeetToMeters(valueFt.Value) : (double?)null;
+            return valueFt.HasValue ? Units.FeetToMeters(valueFt.Value) : null;
         }
     }
 }

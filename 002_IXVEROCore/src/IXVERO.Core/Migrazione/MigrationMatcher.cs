@@ -86,7 +86,7 @@ namespace IXVERO.Core.Migrazione
                     result[i] = new ElementMatch(s, null, MatchMethod.NonTrovato);
                 }
             }
-            return result.Select(m => m).ToList();
+            return result.ToList();
         }
     }
 }

@@ -34,7 +34,7 @@ namespace IXVERO.Core.Prezzario
             return raw.Split(Sep).Select(s =>
                 DateTime.TryParseExact(s, StoreFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
                     ? (DateTime?)d
-                    : (DateTime?)null).ToList();
+                    : null).ToList();
         }
 
         /// <summary>Cella di input → testo (<c>null</c> → vuoto).</summary>

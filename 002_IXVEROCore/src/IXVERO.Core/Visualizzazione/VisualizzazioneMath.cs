@@ -64,8 +64,7 @@ public static class ElementProgress
         double valore = 0d;
         for (int index = 0; index < salCount; index++)
         {
-            var i = index;
-            var v = Weighted(row => i < row.SalPercentuali.Count ? row.SalPercentuali[i] : 0d);
+            var v = Weighted(row => index < row.SalPercentuali.Count ? row.SalPercentuali[index] : 0d);
             if (v > valore)
             {
                 valore = v;
