@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using IXVERO.Core.Computo;
 
 namespace IXVERO.Core.Navigazione
 {
@@ -31,7 +32,7 @@ namespace IXVERO.Core.Navigazione
         private readonly HashSet<string> _categoriaFissaSet = new HashSet<string>();
         private readonly HashSet<int> _elementIdSet = new HashSet<int>();
 
-        public VoceGroup(string codice, int variante = 0, string varianteLabel = "Progetto")
+        public VoceGroup(string codice, int variante = 0, string varianteLabel = VarianteInfo.NomeProgetto)
         {
             Codice = codice;
             Variante = variante;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using IXVERO.Core.Computo;
 
 namespace IXVERO.Core.Navigazione
 {
@@ -17,7 +18,7 @@ namespace IXVERO.Core.Navigazione
         public string Categoria { get; set; } = string.Empty;
         public string CategoriaFissa { get; set; } = string.Empty;
         public int Variante { get; set; }
-        public string VarianteLabel { get; set; } = "Progetto";
+        public string VarianteLabel { get; set; } = VarianteInfo.NomeProgetto;
     }
 
     public static class VoceGroupBuilder
