@@ -6,7 +6,7 @@ using IXVERO.Core.Trees;
 namespace IXVERO.Addin.ExtensibleStorage
 {
     /// <summary>
-    /// Stessa cosa di <see cref="FasiTreeStorage"/> per l'albero delle categorie, ma su uno Schema di suo: i due alberi si salvano separatamente e quello delle categorie non deve toccare ciò che aveva scritto quello delle fasi.
+    /// Stessa cosa di <see cref="WbsTreeStorage"/> per l'albero delle categorie, ma su uno Schema di suo: i due alberi si salvano separatamente e quello delle categorie non deve toccare ciò che aveva scritto quello WBS.
     /// </summary>
     public static class CategorieTreeStorage
     {

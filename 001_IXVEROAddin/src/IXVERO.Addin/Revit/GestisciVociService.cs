@@ -8,7 +8,7 @@ namespace IXVERO.Addin.Revit;
 /// <summary>
 /// Editor multi-elemento di voci e quantita: una riga per
 /// (elemento selezionato × voce presente sul modello), salvataggio SOLO alla
-/// conferma con le regole per-voce vigenti. Vedi RACCOLTA_STORICA §3.2 (F13).
+/// conferma con le regole per-voce vigenti.
 /// </summary>
 public static class GestisciVociService
 {
@@ -19,7 +19,7 @@ public static class GestisciVociService
     public static string Run(Document doc, IReadOnlyList<Element> elements, int variante)
     {
         VoceEpSchemaStorage.GetOrCreateSchema();
-        // F14: niente `Regole: Leggi` qui — migrazione lazy del record dal
+        // Niente `Regole: Leggi` qui — migrazione lazy del record dal
         // dataStorage (righe invariate fino al salvataggio esplicito).
         RegoleQuantitaStorage.EnsureMigrated(doc);
 
@@ -29,11 +29,11 @@ public static class GestisciVociService
             foreach (var v in VoceEpSchemaStorage.ReadVociAsVoceEP(el)
                          .Where(v => v.Variante == variante))
             {
-                // F14: l'editor mostra/scrive le colonne SAL metriche = conteggio
-                // corrente (FASI EVOLUTIVE): riallineamento (L2).
+                // L'editor mostra/scrive le colonne SAL metriche = conteggio
+                // corrente: riallineamento.
                 while (v.SalPercentuali.Count < phases.Count)
                     v.SalPercentuali.Add(0);
-                SalDates.PadTo(v.SalDate, phases.Count);   // F18: colonna fase-per-data
+                SalDates.PadTo(v.SalDate, phases.Count);   // colonna fase-per-data
                 rows.Add(new ManageRow(el, v));
             }
 
@@ -106,11 +106,11 @@ public static class GestisciVociService
         tx.Start();
         try
         {
-            // Scritture Shared + backfill migrazione LEGGERA (quote+F8) nella
+            // Scritture Shared + backfill migrazione LEGGERA nella
             // stessa tx: idempotente, rifatto a OGNI salvataggio. Parametri di
             // totale/fasi restano lazy dal campionamento (vedi EpRollupParameters).
             EpRollupParameters.EnsureAll(doc, categories);
-            // F14-A: persiste le fasi solo se modificate nell'editor.
+            // Persiste le fasi solo se modificate nell'editor.
             if (!fasi.SequenceEqual(fasiPrima))
                 SalPhasesStorage.Write(doc, fasi);
             foreach (var group in perElement.Values)

@@ -1,15 +1,15 @@
 namespace IXVERO.Addin.Revit;
 
 /// <summary>
-/// Opzioni di migrazione progetto Excel &gt;&gt; Revit: spuntabili in Backstage (F12).
+/// Opzioni della migrazione del computo da un modello IXVERO precedente a quello aggiornato.
 /// </summary>
 public sealed class MigrazioneOptions
 {
-    /// <summary>Riscrive solo gli elementi che entrano nel motore quantità/ElencoEP
-    /// (altri codici o qV impostati a mano) — alternativa: salta, nessuna modifica.</summary>
+    /// <summary>Sostituisce le voci degli elementi aggiornati che ne hanno già — alternativa:
+    /// le mantiene, nessuna modifica.</summary>
     public bool SostituisciVociEsistenti { get; set; } = true;
 
-    /// <summary>Copia i dati del progetto IxveRoData (SAL fase per data, poi modifica
-    /// applicazioni, utente/società preferiti) nello schema Revit — o salta.</summary>
+    /// <summary>Copia i dati del progetto (WBS, categorie, fasi SAL, varianti, regole di quantità,
+    /// ribasso, nuovi prezzi, gruppi di selezione) nel modello aggiornato — o salta.</summary>
     public bool CopiaDatiProgetto { get; set; } = true;
 }
