@@ -79,7 +79,7 @@ namespace IXVERO.Addin.Commands
             }
 
             string selected = chooser.SelectedOption;
-            int? phaseIndex = selected == OpzioneComplessiva ? (int?)null : phases.IndexOf(selected);
+            int? phaseIndex = selected == OpzioneComplessiva ? null : phases.IndexOf(selected);
             string phaseLabel = selected == OpzioneComplessiva ? "SAL complessivo" : selected;
 
             RibassoSettings ribasso = RibassoStorage.Read(doc);

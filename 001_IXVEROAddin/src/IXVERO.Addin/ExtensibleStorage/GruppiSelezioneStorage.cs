@@ -54,7 +54,7 @@ public static class GruppiSelezioneStorage
     /// <summary>Risolve un gruppo negli elementi presenti nel documento (esclusi quelli cancellati).</summary>
     public static List<Element> Resolve(Document doc, GruppoSelezione gruppo)
     {
-        return gruppo.UniqueIds.Select(doc.GetElement).Where(e => e != null).Cast<Element>().ToList();
+        return gruppo.UniqueIds.Select(doc.GetElement).Where(e => e != null).ToList();
     }
 
     private static Schema CreateSchema()

@@ -17,8 +17,7 @@ public static class AvanzamentoEsecuzioneService
         {
             foreach (var elem in ModelElements.WithProjectInfo(doc))
             {
-                var list = VoceEpSchemaStorage.ReadVociAsVoceEP(elem);
-                voci.AddRange(list.Select(v => new AvanzamentoVoce(v.Categoria, v.SalPercentuali, v.SalDate)));
+                voci.AddRange(VoceEpSchemaStorage.ReadVociAsVoceEP(elem).Select(v => new AvanzamentoVoce(v.Categoria, v.SalPercentuali, v.SalDate)));
             }
         }
 
