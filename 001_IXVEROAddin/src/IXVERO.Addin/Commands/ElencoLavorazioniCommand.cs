@@ -27,8 +27,8 @@ public class ElencoLavorazioniCommand : LicensedCommand
         var window = new ElencoLavorazioniWindow(handler, doc.Title);
         handler.Window = window;
 
-        var (rows, phaseIds, varianti) = ElencoLavorazioniRequestHandler.Collect(doc);
-        window.OnLoaded(rows, phaseIds, varianti);
+        var (rows, phases, varianti) = ElencoLavorazioniRequestHandler.Collect(doc);
+        window.OnLoaded(rows, phases, varianti);
         window.Show();
         return Result.Succeeded;
     }

@@ -121,16 +121,16 @@ public class EsportaContabilitaCommand : LicensedCommand
         var categorieTree = structure == "categorie" ? ExtensibleStorage.CategorieTreeStorage.Read(doc) : null;
         int unmatched;
         double totalAmount;
-        using (var sourceStream = File.Create(dialog.FileName))
+        using (var outputStream = File.Create(dialog.FileName))
         {
             if (isXpwe)
             {
                 using var templateStream = File.OpenRead(templatePath!);
-                (unmatched, totalAmount) = ComputoXpweBuilder.Build(templateStream, sourceStream, assignmentData, structure, wbsTree, categorieTree);
+                (unmatched, totalAmount) = ComputoXpweBuilder.Build(templateStream, outputStream, assignmentData, structure, wbsTree, categorieTree);
             }
             else
             {
-                (unmatched, totalAmount) = ComputoXlsxWriter.Build(sourceStream, assignmentData, structure, "Contabilità");
+                (unmatched, totalAmount) = ComputoXlsxWriter.Build(outputStream, assignmentData, structure, "Contabilità");
             }
         }
 

@@ -28,7 +28,7 @@ public class GestisciVociCommand : LicensedCommand
         if (!TryPickVariante(doc, selected, out var variante)) return Result.Cancelled;
 
         var result = GestisciVociService.Run(doc, selected, variante);
-        if (result != "Gestione voci annullata (nessuna modifica salvata)." && !result.StartsWith("OK"))
+        if (result != GestisciVociService.Annullata && !result.StartsWith("OK"))
         {
             MessageBox.Show(result, Titolo);
         }

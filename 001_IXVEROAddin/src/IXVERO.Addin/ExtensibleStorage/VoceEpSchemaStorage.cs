@@ -258,8 +258,8 @@ public static class VoceEpSchemaStorage
             sicurezza = entity.Get<IList<double>>(schema.GetField("IncidenzeSicurezza"), UnitTypeId.General);
         }
 
-        IList<bool> eseguLegacy = Array.Empty<bool>();  // solo record con SchemaV6 (prima di v7)
-        if (level == 6) eseguLegacy = entity.Get<IList<bool>>(schema.GetField("Eseguiti"));
+        IList<bool> eseguitiLegacy = Array.Empty<bool>();  // solo record con SchemaV6 (prima di v7)
+        if (level == 6) eseguitiLegacy = entity.Get<IList<bool>>(schema.GetField("Eseguiti"));
 
         IList<string> salPercentuali = Array.Empty<string>();
         if (level >= 7) salPercentuali = entity.Get<IList<string>>(schema.GetField("SalPercentuali"));
@@ -306,7 +306,7 @@ public static class VoceEpSchemaStorage
                 // promosso a 100 se completata.
                 SalPercentuali = level >= 7
                     ? ParseSalPercentuali(i < salPercentuali.Count ? salPercentuali[i] : string.Empty)
-                    : (i < eseguLegacy.Count && eseguLegacy[i] ? new List<double> { 100 } : new List<double>()),
+                    : (i < eseguitiLegacy.Count && eseguitiLegacy[i] ? new List<double> { 100 } : new List<double>()),
                 Variante = i < varianti.Count ? varianti[i] : 0,
                 SalDate = IXVERO.Core.Prezzario.SalDates.Parse(i < salDates.Count ? salDates[i] : string.Empty),
                 FaseId = i < fasi.Count ? fasi[i] : string.Empty,

@@ -219,7 +219,7 @@ public class AssegnaVoceRequestHandler : IExternalEventHandler
     }
 
     // Elementi con lavorazioni di una variante (ProjectInformation + categorie modello), raggruppate per elemento
-    private static List<(Element Elem, List<VoceEP> Vociv)> ElementsWithVariante(Document doc, int variante)
+    private static List<(Element Elem, List<VoceEP> Voci)> ElementsWithVariante(Document doc, int variante)
     {
         var result = new List<(Element, List<VoceEP>)>();
         if (!VoceEpSchemaStorage.AnySchemaExists())
@@ -267,7 +267,7 @@ public class AssegnaVoceRequestHandler : IExternalEventHandler
     private void DeleteVariante(Document doc, VarianteInfo info)
     {
         var elements = ElementsWithVariante(doc, info.Id);
-        var count = elements.Sum(e => e.Vociv.Count(v => v.Variante == info.Id));
+        var count = elements.Sum(e => e.Voci.Count(v => v.Variante == info.Id));
 
         var conferma = System.Windows.MessageBox.Show(
             count == 0
@@ -305,7 +305,7 @@ public class AssegnaVoceRequestHandler : IExternalEventHandler
     {
         var elements = new List<Element> { doc.ProjectInformation };
         var msg = GestisciVociService.Run(doc, elements, Variante);
-        if (msg == "Nessuna voce di elenco prezzi assegnata sugli elementi selezionati.")
+        if (msg == GestisciVociService.NessunaVoce)
         {
             msg = "Nessuna voce generica di progetto assegnata.";
             System.Windows.MessageBox.Show(msg, "Voci generiche di progetto");

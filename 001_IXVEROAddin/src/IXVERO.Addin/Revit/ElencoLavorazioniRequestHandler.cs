@@ -66,14 +66,14 @@ public class ElencoLavorazioniRequestHandler : IExternalEventHandler
             {
                 foreach (var group in items.GroupBy(i => i.ElementId))
                 {
-                    if (doc.GetElement(new ElementId(group.Key)) is not { } wall)
+                    if (doc.GetElement(new ElementId(group.Key)) is not { } element)
                     {
                         skipped += group.Count();
                         continue;
                     }
 
                     // Indice voce + codice come chiave di allineamento.
-                    var voci = VoceEpSchemaStorage.ReadVociAsVoceEP(wall);
+                    var voci = VoceEpSchemaStorage.ReadVociAsVoceEP(element);
                     foreach (var item in group)
                     {
                         if (item.VoceIndex < voci.Count && voci[item.VoceIndex].Codice == item.Codice)
@@ -86,7 +86,7 @@ public class ElencoLavorazioniRequestHandler : IExternalEventHandler
                             skipped++;
                         }
                     }
-                    VoceEpSchemaStorage.Write(wall, voci);
+                    VoceEpSchemaStorage.Write(element, voci);
                 }
             }
             catch
@@ -168,12 +168,12 @@ public class ElencoLavorazioniRequestHandler : IExternalEventHandler
         if (!VoceEpSchemaStorage.AnySchemaExists())
             return (rows, phases, varianti);
 
-        foreach (var wall in ModelElements.WithProjectInfo(doc))
+        foreach (var element in ModelElements.WithProjectInfo(doc))
         {
-            var voci = VoceEpSchemaStorage.ReadVociAsVoceEP(wall);
+            var voci = VoceEpSchemaStorage.ReadVociAsVoceEP(element);
             if (voci.Count == 0) continue;
             // Niente prefisso [Category]: la colonna Category separata lo mostra gia'.
-            var wallLabel = $"#{wall.Id.Value} - {wall.Category?.Name ?? "N/A"} - {wall.Name ?? string.Empty}";
+            var elementLabel = $"#{element.Id.Value} - {element.Category?.Name ?? "N/A"} - {element.Name ?? string.Empty}";
             for (var i = 0; i < voci.Count; i++)
             {
                 var v = voci[i];
@@ -182,7 +182,7 @@ public class ElencoLavorazioniRequestHandler : IExternalEventHandler
                 SalDates.PadTo(v.SalDate, phases.Count);
                 // Percentuali arrotondate a interi.
                 SalColumns.RoundToIntegers(v.SalPercentuali);
-                rows.Add(new ElencoRow(wall.Id.Value, i, wallLabel, v, Core.Computo.VarianteInfo.LabelOf(v.Variante, varianti)));
+                rows.Add(new ElencoRow(element.Id.Value, i, elementLabel, v, Core.Computo.VarianteInfo.LabelOf(v.Variante, varianti)));
             }
         }
         return (rows, phases, varianti);

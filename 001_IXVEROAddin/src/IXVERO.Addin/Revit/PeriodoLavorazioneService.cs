@@ -103,12 +103,12 @@ public static class PeriodoLavorazioneService
         }
 
         // Assicurati che il parametro esista su ogni categoria degli elementi con voci EP.
-        var categories2 = toWrite.Select(x => x.Element.Category)
+        var elementCategories = toWrite.Select(x => x.Element.Category)
             .Where(c => c is not null)
             .Cast<Category>()
             .Distinct()
             .ToList();
-        SharedParameterBinder.EnsureAllBound(doc, categories2, Defs);
+        SharedParameterBinder.EnsureAllBound(doc, elementCategories, Defs);
 
         foreach (var (element, periodo) in toWrite)
         {

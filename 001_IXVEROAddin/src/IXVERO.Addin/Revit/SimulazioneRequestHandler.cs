@@ -32,7 +32,7 @@ public class SimulazioneRequestHandler : IExternalEventHandler
     /// </summary>
     private readonly HashSet<ElementId> _hiddenByUs = new();
 
-    private List<(long Id, DateTime? Inizio)> _elements = new();
+    private List<(long Id, DateTime? Completamento)> _elements = new();
     private ElementId? _viewId;
 
     public SimulazioneCostruzioneWindow? Window { get; set; }
@@ -90,14 +90,14 @@ public class SimulazioneRequestHandler : IExternalEventHandler
         if (doc is null) return;
 
         var range = Load(doc);
-        Window?.OnLoaded(range?.Start, range?.End, _elements.Count, _elements.Count(e => e.Inizio is not null));
+        Window?.OnLoaded(range?.Start, range?.End, _elements.Count, _elements.Count(e => e.Completamento is not null));
     }
 
     /// <summary>Reads the elements with items and their completion date; returns the range of
     /// the model's SAL dates (null when there are none).</summary>
     public (DateTime Start, DateTime End)? Load(Document doc)
     {
-        var elements = new List<(long Id, DateTime? Inizio)>();
+        var elements = new List<(long Id, DateTime? Completamento)>();
         var dates = new List<DateTime?>();
         if (VoceEpSchemaStorage.AnySchemaExists())
         {
@@ -107,9 +107,9 @@ public class SimulazioneRequestHandler : IExternalEventHandler
                 if (voci.Count == 0) continue;
 
                 dates.AddRange(voci.SelectMany(v => v.SalDate));
-                DateTime? inizio = ConstructionTimeline.ElementCompletion(
+                DateTime? completamento = ConstructionTimeline.ElementCompletion(
                     voci.Select(v => ((IReadOnlyList<double>)v.SalPercentuali, (IReadOnlyList<DateTime?>)v.SalDate)));
-                elements.Add((e.Id.Value, inizio));
+                elements.Add((e.Id.Value, completamento));
             }
         }
         _elements = elements;
@@ -133,9 +133,9 @@ public class SimulazioneRequestHandler : IExternalEventHandler
             return;
         }
 
-        int haveData = _elements.Count(e => e.Inizio is DateTime d && d.Date <= at.Date),
-            noData = _elements.Count(e => e.Inizio is null);
-        Window?.OnApplied(at, haveData, _elements.Count, noData, showIncomplete);
+        int built = _elements.Count(e => e.Completamento is DateTime d && d.Date <= at.Date),
+            incomplete = _elements.Count(e => e.Completamento is null);
+        Window?.OnApplied(at, built, _elements.Count, incomplete, showIncomplete);
     }
 
     /// <summary>Hides in the view the elements not yet completed at <paramref name="at"/> (and

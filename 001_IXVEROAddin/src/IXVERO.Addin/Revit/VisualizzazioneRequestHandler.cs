@@ -96,8 +96,8 @@ public class VisualizzazioneRequestHandler : IExternalEventHandler
             if (perVoce && voci.Count > 0)
             {
                 var importi = VociReportDataCollector.Quantities(doc, element, voci);
-                var originali = voci.Select((v, i) => new VoceProgress(importi[i].Item2, v.SalPercentuali)).ToList();
-                state = ElementProgress.Compute(originali, phases.Count);
+                var progressi = voci.Select((v, i) => new VoceProgress(importi[i].Importo, v.SalPercentuali)).ToList();
+                state = ElementProgress.Compute(progressi, phases.Count);
             }
             else
             {
