@@ -24,7 +24,7 @@ public static class ElementMeasuresReader
         double? areaFt2;
         if (lato == 2
             && ElementDimensionReader.GetRoomFaces(doc, el, PhaseHelper.ResolveOrLast(doc, faseId)) is { } rf)
-            areaFt2 = RoomFaceMeasure.Real(rf.Item1) / Units.SquareFeetToSquareMeters(1d);
+            areaFt2 = RoomFaceMeasure.Real(rf.Rooms) / Units.SquareFeetToSquareMeters(1d);
         else
             areaFt2 = ElementDimensionReader.GetSideFaceAreaFt2(el) ?? ElementDimensionReader.GetNativeAreaFt2(el);
 
@@ -68,7 +68,7 @@ public static class ElementMeasuresReader
     /// dei volumi dei solidi, in metri cubi; null se e' un elemento 2D/lineare o non ricavabile.</summary>
     private static double? GetVolumeM3(Element el, Element? elemType)
     {
-        foreach (var host in new[] { (Element?)el, elemType })
+        foreach (var host in new[] { el, elemType })
         {
             if (host is null) continue;
             Parameter? p = null;
@@ -98,7 +98,7 @@ public static class ElementMeasuresReader
     /// <summary>Primo parametro di lunghezza presente fra quelli elencati (istanza, poi tipo), in metri.</summary>
     private static double? GetNamedLengthM(Element el, Element? elemType, params string[] names)
     {
-        foreach (var host in new[] { (Element?)el, elemType })
+        foreach (var host in new[] { el, elemType })
         {
             if (host is null) continue;
             foreach (var name in names)
@@ -116,7 +116,7 @@ public static class ElementMeasuresReader
     /// Per String/ElementId ritorna null.</summary>
     private static double? GetParameterValue(Element el, Element? elemType, string name)
     {
-        foreach (var host in new[] { (Element?)el, elemType })
+        foreach (var host in new[] { el, elemType })
         {
             var p = host?.LookupParameter(name);
             if (p is null || !p.HasValue) continue;

@@ -64,7 +64,7 @@ namespace IXVERO.Addin.Revit
                     var usedCategories = matches
                         .Where(m => m.Target != null)
                         .Select(m => targetByKey[m.Target].Category)
-                        .Where(c => c != null).Cast<Category>()
+                        .Where(c => c != null)
                         .GroupBy(c => c.Id.Value)
                         .Select(g => g.First())
                         .ToList();
@@ -193,7 +193,7 @@ namespace IXVERO.Addin.Revit
             return voci.Select((r, i) => new MigrationLine
             {
                 Codice = r.Codice, Descrizione = r.Descrizione, Um = r.Um,
-                Prezzo = r.Prezzo, Quantita = qty[i].Item1, Importo = qty[i].Item2,
+                Prezzo = r.Prezzo, Quantita = qty[i].Quantita, Importo = qty[i].Importo,
             }).ToList();
         }
 

@@ -105,7 +105,6 @@ public static class PeriodoLavorazioneService
         // Assicurati che il parametro esista su ogni categoria degli elementi con voci EP.
         var elementCategories = toWrite.Select(x => x.Element.Category)
             .Where(c => c is not null)
-            .Cast<Category>()
             .Distinct()
             .ToList();
         SharedParameterBinder.EnsureAllBound(doc, elementCategories, Defs);
