@@ -278,9 +278,9 @@ namespace IXVERO.Addin.Revit
                     continue;
                 }
 
-                double totalSquare = 0.0;
-                var openingFace = new HashSet<int>();
-                var local = new RoomFace { Locale = RoomLabel(room) };
+                double faceAreaFt2 = 0.0;
+                var countedOpenings = new HashSet<int>();
+                var roomFace = new RoomFace { Locale = RoomLabel(room) };
 
                 foreach (Face face in results.GetGeometry().Faces)
                 {
@@ -298,13 +298,13 @@ namespace IXVERO.Addin.Revit
                             continue;
                         }
 
-                        totalSquare += wallFace.Area;
+                        faceAreaFt2 += wallFace.Area;
 
                         // An opening belongs to this face when its point projects inside it
                         // within the wall thickness plus a 0.5-ft slack.
                         for (int index = 0; index < openings.Count; index++)
                         {
-                            if (openingFace.Contains(index))
+                            if (countedOpenings.Contains(index))
                             {
                                 continue;
                             }
@@ -312,17 +312,17 @@ namespace IXVERO.Addin.Revit
                             var projection = wallFace.Project(openings[index].Point);
                             if (projection != null && projection.Distance <= wall.Width + 0.5 && wallFace.IsInside(projection.UVPoint))
                             {
-                                openingFace.Add(index);
-                                local.OpeningsM2.Add(openings[index].SquareMeters);
+                                countedOpenings.Add(index);
+                                roomFace.OpeningsM2.Add(openings[index].SquareMeters);
                             }
                         }
                     }
                 }
 
-                if (totalSquare > 0.0)
+                if (faceAreaFt2 > 0.0)
                 {
-                    local.FaceM2 = Units.SquareFeetToSquareMeters(totalSquare);
-                    faces.Add(local);
+                    roomFace.FaceM2 = Units.SquareFeetToSquareMeters(faceAreaFt2);
+                    faces.Add(roomFace);
                 }
             }
 

@@ -47,14 +47,14 @@ public static class PhaseHelper
         int i = 0;
         foreach (Phase phase in doc.Phases)
             order[phase.Id] = i++;
-        if (!order.TryGetValue(phaseId, out int mine))
+        if (!order.TryGetValue(phaseId, out int measuredIndex))
             return true;                          // fase sconosciuta: presente
 
         var created = element.CreatedPhaseId;
-        if (created != ElementId.InvalidElementId && order.TryGetValue(created, out int c) && c > mine)
+        if (created != ElementId.InvalidElementId && order.TryGetValue(created, out int c) && c > measuredIndex)
             return false;                         // nasce in una fase successiva
         var demolished = element.DemolishedPhaseId;
-        if (demolished != ElementId.InvalidElementId && order.TryGetValue(demolished, out int d) && d <= mine)
+        if (demolished != ElementId.InvalidElementId && order.TryGetValue(demolished, out int d) && d <= measuredIndex)
             return false;                         // gia' demolito in questa fase
         return true;
     }

@@ -50,7 +50,7 @@ public static class VoceAssignmentService
             selected = ids.Select(doc.GetElement).ToList();
         }
 
-        var categories = selected.Select(el => el.Category).Where(c => c != null).Distinct().Cast<Category>().ToList();
+        var categories = selected.Select(el => el.Category).Where(c => c != null).Distinct().ToList();
         if (categories.Count == 0)
             return "Gli elementi selezionati non hanno una categoria valida.";
 
@@ -66,7 +66,7 @@ public static class VoceAssignmentService
             alsoAssigned.Add((int)extra.Id.Value);
         }
         // Recompute the categories after the "same type" expansion.
-        categories = selected.Select(el => el.Category).Where(c => c != null).Distinct().Cast<Category>().ToList();
+        categories = selected.Select(el => el.Category).Where(c => c != null).Distinct().ToList();
 
         VoceEpSchemaStorage.GetOrCreateSchema();
         RegoleQuantitaStorage.EnsureMigrated(doc);
@@ -74,9 +74,9 @@ public static class VoceAssignmentService
         var existingMap = selected.ToDictionary(el => (int)el.Id.Value, el => VoceEpSchemaStorage.ReadVociAsVoceEP(el));
         // Only the items of the assigned variant are replaced/extended; the items of the other
         // variants are kept untouched.
-        var existingMap_ = existingMap.ToDictionary(kv => kv.Key, kv => kv.Value.Where(v => v.Variante == variante).ToList());
+        var sameVariantMap = existingMap.ToDictionary(kv => kv.Key, kv => kv.Value.Where(v => v.Variante == variante).ToList());
         var keepMap = existingMap.ToDictionary(kv => kv.Key, kv => kv.Value.Where(v => v.Variante != variante).ToList());
-        var withExisting = selected.Where(el => existingMap_[(int)el.Id.Value].Count > 0).ToList();
+        var withExisting = selected.Where(el => sameVariantMap[(int)el.Id.Value].Count > 0).ToList();
 
         List<VoceEP>? carried = null;
         string mode = "aggiungi";
@@ -86,7 +86,7 @@ public static class VoceAssignmentService
             {
                 var only = selected[0];
                 // Only the items of the assigned variant are offered.
-                var checklistItems = existingMap_[(int)only.Id.Value].Select(v => new ChecklistItem(v.Name, v, true));
+                var checklistItems = sameVariantMap[(int)only.Id.Value].Select(v => new ChecklistItem(v.Name, v, true));
                 var cl = new ChecklistDialog("Voci gia' assegnate a questo elemento — deseleziona quelle da rimuovere", "Continua", checklistItems) { Owner = ownerWindow };
                 var proceed = cl.ShowDialog();
                 if (proceed != true || cl.Picked is null)
@@ -175,7 +175,7 @@ public static class VoceAssignmentService
             List<VoceEP> carriedAssigned = new();
             int added = 0;
             int keptOnAssigned = 0;
-            double totalToInsert = 0;
+            double totalImporto = 0;
             try
             {
                 EpRollupParameters.EnsureAll(doc, categories);
@@ -193,7 +193,7 @@ public static class VoceAssignmentService
                     else if (mode == "sostituisci")
                         assignedBefore = new List<VoceEP>();
                     else
-                        assignedBefore = new List<VoceEP>(existingMap_[(int)el.Id.Value]);
+                        assignedBefore = new List<VoceEP>(sameVariantMap[(int)el.Id.Value]);
 
                     if (alsoAssigned.Contains((int)el.Id.Value) && mode == "aggiungi" && assignedBefore.Any(v => v.Codice == voce.Codice))
                     {
@@ -212,7 +212,7 @@ public static class VoceAssignmentService
 
                     var importoP = el.LookupParameter("EP_ImportoTotale");
                     if (importoP is not null && importoP.StorageType == StorageType.Double)
-                        totalToInsert += importoP.AsDouble();
+                        totalImporto += importoP.AsDouble();
                     added++;
                 }
             }
@@ -229,7 +229,7 @@ public static class VoceAssignmentService
             string also = alsoAssigned.Count > 0 ? $", di cui {alsoAssigned.Count - keptOnAssigned} dello stesso tipo" : string.Empty;
             string notChanged = keptOnAssigned > 0 ? $" {keptOnAssigned} elementi dello stesso tipo avevano gia' la voce e non sono stati modificati." : string.Empty;
             return $"OK — voce {voce.Codice} assegnata a {added} elemento/i{also} " +
-                   $"(importo totale degli elementi: € {totalToInsert.ToString("N2", CultureInfo.InvariantCulture)}).{notChanged}";
+                   $"(importo totale degli elementi: € {totalImporto.ToString("N2", CultureInfo.InvariantCulture)}).{notChanged}";
         }
         finally
         {
@@ -277,9 +277,8 @@ public static class VoceAssignmentService
     private static bool LacksOwnMeasures(Document doc, Element el, string? um)
     {
         var type = ElementDimensionReader.GetElementType(doc, el);
-        var umFallback = um;
         return ElementQuantityCalculator.Compute(
-            umFallback,
+            um,
             ElementDimensionReader.GetLengthFt(el, type),
             ElementDimensionReader.GetWidthFt(el, type),
             ElementDimensionReader.GetHeightFt(el, type),

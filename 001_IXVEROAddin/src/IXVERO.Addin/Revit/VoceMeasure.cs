@@ -128,7 +128,7 @@ public static class VoceMeasure
         var measure = ElementDimensionReader.GetRoomFaces(doc, el, PhaseHelper.ResolveOrLast(doc, faseId));
         if (measure is null)
             return;
-        var (faces, onlyBelow, label) = measure.Value;
+        var (faces, volumesComputed, phaseName) = measure.Value;
 
         double netM2 = detraiAperture
             ? RoomFaceMeasure.Real(faces)                              // detratte le aperture
@@ -141,7 +141,7 @@ public static class VoceMeasure
         double nativeM2 = Units.FeetToMeters(horizFt.Value) * Units.FeetToMeters(heightFt.Value);
         double delta = FaceAdjustment.Compute(nativeM2, result.AreaLines.Select(l => l.AreaM2), netM2);
         if (delta != 0)
-            result.AreaLines.Add(new WindowDeduction { Label = RoomFaceMeasure.Label(faces, onlyBelow, label), AreaM2 = delta });
+            result.AreaLines.Add(new WindowDeduction { Label = RoomFaceMeasure.Label(faces, volumesComputed, phaseName), AreaM2 = delta });
     }
 
     /// <summary>Se una voce con reveals compare piu' volte con stesso codice, variante e fase, i reveals li aggiunge solo la prima riga.</summary>
