@@ -45,7 +45,7 @@ namespace IXVERO.Addin.ExtensibleStorage
                 {
                     IncidenzaManodopera = inc[0], IncidenzaMateriali = inc[1],
                     IncidenzaAttrezzature = inc[2], IncidenzaSicurezza = inc[3],
-                    Prezzario = "Prezzi personalizzati",
+                    Prezzario = NuovoPrezzoInput.NomePrezzario,
                     IsPersonalizzato = true
                 });
             }

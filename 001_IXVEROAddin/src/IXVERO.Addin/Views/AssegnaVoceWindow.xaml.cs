@@ -266,7 +266,6 @@ public partial class AssegnaVoceWindow : Window
             ParametriMisurazioneTextBlock.Text = "(nessuno)";
             return;
         }
-        ElementDimensionReader.GetElementType(doc, referenceElement);
         var rendered = ElementDimensionReader.RenderMisurazioneParams(doc, referenceElement, _misurazioneParams);
         var nominali = string.Join(", ", _misurazioneParams);
         ParametriMisurazioneTextBlock.Text = string.IsNullOrEmpty(rendered) ? nominali : $"{nominali} - anteprima: {rendered}";
@@ -291,7 +290,7 @@ public partial class AssegnaVoceWindow : Window
             return;
         }
         voce.Prezzario = voce.IsPersonalizzato
-            ? "Prezzi personalizzati"
+            ? NuovoPrezzoInput.NomePrezzario
             : _xpwePath is not null ? Path.GetFileName(_xpwePath) : string.Empty;
         voce.Categoria = _wbsCategoriaText;
         voce.CategoriaFissa = _categoriaFissaText;

@@ -144,7 +144,7 @@ namespace IXVERO.Addin.Views
             var items = new List<VarianteFilterItem>
             {
                 new VarianteFilterItem(null, "Tutte"),
-                new VarianteFilterItem(0, "Progetto")
+                new VarianteFilterItem(0, VarianteInfo.NomeProgetto)
             };
             items.AddRange(varianti.Select(v => new VarianteFilterItem(v.Id, v.Name)));
             _updatingVarianteFilter = true;
@@ -308,7 +308,7 @@ namespace IXVERO.Addin.Views
         private const string NoWbs = "(senza categoria WBS)";
         private const string NoCategoria = "(senza categoria)";
 
-        public ElencoRow(long elementId, int voceIndex, string elementLabel, VoceEP voce, string varianteLabel = "Progetto")
+        public ElencoRow(long elementId, int voceIndex, string elementLabel, VoceEP voce, string varianteLabel = VarianteInfo.NomeProgetto)
         {
             VarianteLabel = varianteLabel;
             ElementId = elementId;

@@ -62,7 +62,7 @@ public partial class NuoviPrezziWindow : Window
     private void UpdateVarianti(List<VarianteInfo> varianti)
     {
         var previous = (VarianteCombo.SelectedItem as VarianteFilterItem)?.Id;
-        var items = new List<VarianteFilterItem> { new(0, "Progetto") };
+        var items = new List<VarianteFilterItem> { new(0, VarianteInfo.NomeProgetto) };
         items.AddRange(varianti.Select(v => new VarianteFilterItem(v.Id, v.Name)));
         VarianteCombo.ItemsSource = items;
         VarianteCombo.SelectedItem = items.FirstOrDefault(i => i.Id == previous) ?? items[0];
@@ -205,7 +205,7 @@ public partial class NuoviPrezziWindow : Window
             IncidenzaMateriali = voce.IncidenzaMateriali,
             IncidenzaAttrezzature = voce.IncidenzaAttrezzature,
             IncidenzaSicurezza = voce.IncidenzaSicurezza,
-            Prezzario = "Prezzi personalizzati",
+            Prezzario = NuovoPrezzoInput.NomePrezzario,
             IsPersonalizzato = true,
             Categoria = _wbsCategoriaText,
             CategoriaFissa = _categoriaFissaText,

@@ -109,22 +109,22 @@ public partial class VisualizzazioneModelloWindow : Window
         {
             case VisualizzazioneCriterio.ConVoce:
                 DescrizioneTextBlock.Text = "Colora gli elementi della vista che hanno almeno una voce di elenco prezzi assegnata.";
-                _rows = new() { Row("ConVoce", "Con almeno una voce", false) };
+                _rows = new() { Row(VisualizzazioneSettings.Keys.ConVoce, "Con almeno una voce", false) };
                 break;
             case VisualizzazioneCriterio.NumeroVoci:
                 DescrizioneTextBlock.Text = "Colora gli elementi secondo quante voci hanno assegnate. " +
                                             "Togli la spunta a una classe per lasciarne invariati gli elementi.";
                 _rows = new()
                 {
-                    Row("Voci1", "1 voce", true),
-                    Row("Voci2", "2 voci", true),
-                    Row("Voci3+", "3 o più voci", true)
+                    Row(VisualizzazioneSettings.Keys.Voci1, "1 voce", true),
+                    Row(VisualizzazioneSettings.Keys.Voci2, "2 voci", true),
+                    Row(VisualizzazioneSettings.Keys.Voci3Piu, "3 o più voci", true)
                 };
                 break;
             case VisualizzazioneCriterio.SenzaVoce:
                 DescrizioneTextBlock.Text = "Colora gli elementi di modello della vista che non hanno nessuna voce assegnata: " +
                                             "utile per trovare cosa manca nel computo.";
-                _rows = new() { Row("SenzaVoce", "Nessuna voce assegnata", false) };
+                _rows = new() { Row(VisualizzazioneSettings.Keys.SenzaVoce, "Nessuna voce assegnata", false) };
                 break;
             case VisualizzazioneCriterio.SalPrevalente:
                 DescrizioneTextBlock.Text = _phases.Count == 0
@@ -143,11 +143,11 @@ public partial class VisualizzazioneModelloWindow : Window
                       "voci di piu' varianti insieme. Togli la spunta a una classe per lasciarne invariati gli elementi.";
                 var rows = new List<ClasseColoreRow>
                 {
-                    Row("VarianteProgetto", "Progetto (senza varianti)")
+                    Row(VisualizzazioneSettings.Keys.VarianteProgetto, "Progetto (senza varianti)")
                 };
                 rows.AddRange(_varianti.Select(v =>
                     Row(VisualizzazioneSettings.Keys.Variante(v.Id), v.Name)));
-                rows.Add(Row("VarianteMista", "Voci di piu' varianti insieme"));
+                rows.Add(Row(VisualizzazioneSettings.Keys.VarianteMista, "Voci di piu' varianti insieme"));
                 _rows = rows;
                 break;
             case VisualizzazioneCriterio.Completati:
@@ -155,8 +155,8 @@ public partial class VisualizzazioneModelloWindow : Window
                                             "Attiva la seconda classe per colorare anche quelli non ancora completati.";
                 _rows = new()
                 {
-                    Row("Completati", "Realizzati al 100%"),
-                    Row("NonCompletati", "Con voci, non completati")
+                    Row(VisualizzazioneSettings.Keys.Completati, "Realizzati al 100%"),
+                    Row(VisualizzazioneSettings.Keys.NonCompletati, "Con voci, non completati")
                 };
                 break;
             case VisualizzazioneCriterio.Percentuale:
@@ -165,8 +165,8 @@ public partial class VisualizzazioneModelloWindow : Window
                                             "al secondo valore.";
                 _rows = new()
                 {
-                    Row("Gradiente0", "0% realizzato", false),
-                    Row("Gradiente100", "100% realizzato", false)
+                    Row(VisualizzazioneSettings.Keys.Gradiente0, "0% realizzato", false),
+                    Row(VisualizzazioneSettings.Keys.Gradiente100, "100% realizzato", false)
                 };
                 break;
         }
