@@ -44,12 +44,12 @@ namespace IXVERO.Addin.Views
                 title, items);
             if (dialog.ShowDialog() != true || dialog.Picked == null) return false;
 
-            bool merge1 = dialog.Picked.Contains(Aperture);
-            bool merge2 = dialog.Picked.Contains(Spallette);
-            if (merge1 || merge2)
+            bool mergeAperture = dialog.Picked.Contains(Aperture);
+            bool mergeSpallette = dialog.Picked.Contains(Spallette);
+            if (mergeAperture || mergeSpallette)
             {
                 foreach (var lav in assignments)
-                    lav.Deductions = DeductionMerge.PerElemento(lav.Deductions, merge1, merge2);
+                    lav.Deductions = DeductionMerge.PerElemento(lav.Deductions, mergeAperture, mergeSpallette);
             }
             return true;
         }

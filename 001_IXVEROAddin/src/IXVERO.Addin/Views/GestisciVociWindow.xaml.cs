@@ -134,7 +134,7 @@ public partial class GestisciVociWindow : Window
         ShowQuantitaUm(r);
     }
 
-    private void SceglicategoriaButton_Click(object sender, RoutedEventArgs e)
+    private void ScegliCategoriaButton_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedRow == null) return;
         var tree = WbsTreeStorage.Read(_doc);
@@ -156,7 +156,7 @@ public partial class GestisciVociWindow : Window
         CategoriaTextBlock.Text = "(nessuna)";
     }
 
-    private void SceglicategoriaFissaButton_Click(object sender, RoutedEventArgs e)
+    private void ScegliCategoriaFissaButton_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedRow == null) return;
         var tree = CategorieTreeStorage.Read(_doc);
@@ -178,7 +178,7 @@ public partial class GestisciVociWindow : Window
         CategoriaFissaTextBlock.Text = "(nessuna)";
     }
 
-    private void SceglipParametriButton_Click(object sender, RoutedEventArgs e)
+    private void ScegliParametriButton_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedRow == null) return;
         var names = CommonParameterNamesReader.GetCommonParameterNames(_doc, new[] { _selectedRow.Element });
@@ -269,11 +269,10 @@ public partial class GestisciVociWindow : Window
             || Math.Abs(incAttr - voce.IncidenzaAttrezzature) > 1e-9
             || Math.Abs(incSic - voce.IncidenzaSicurezza) > 1e-9;
         var codiceChanged = newCodice != oldCodice;
-        bool anyOtherDifference = categoria != voce.Categoria || categoriaFissa != voce.CategoriaFissa
+        bool otherChanged = categoria != voce.Categoria || categoriaFissa != voce.CategoriaFissa
             || !_selectedParams.SequenceEqual(voce.MisurazioneParams ?? new List<string>())
             || faseId != (voce.FaseId ?? string.Empty) || spalletteMode != voce.SpalletteMode
             || Math.Abs(telaioM - voce.SpalletteTelaioM) > 1e-9 || davanzale != voce.SpalletteDavanzale || lato != voce.Lato || detraiAperture != voce.DetraiAperture;
-        var otherChanged = anyOtherDifference;
 
         if (!priceChanged && !codiceChanged && !otherChanged)
         {
@@ -325,14 +324,14 @@ public partial class GestisciVociWindow : Window
         if (applyToAll)
         {
             foreach (var sel in selectionDuplicates) Apply(sel.Voce);
-            foreach (var (elementId, otherRows) in otherElements)
+            foreach (var (element, otherVoci) in otherElements)
             {
-                foreach (var v in otherRows)
+                foreach (var v in otherVoci)
                 {
                     while (v.SalPercentuali.Count < _salPhases.Count) v.SalPercentuali.Add(0);
                     SalDates.PadTo(v.SalDate, _salPhases.Count);
                     if (string.Equals(v.Codice, oldCodice, StringComparison.Ordinal)) Apply(v);
-                    Rows.Add(new ManageRow(elementId, v));
+                    Rows.Add(new ManageRow(element, v));
                 }
                 addedFromOtherElements++;
             }
@@ -361,9 +360,9 @@ public partial class GestisciVociWindow : Window
         foreach (var element in ModelElements.WithProjectInfo(_doc))
         {
             if (alreadyIncluded.Contains(element.Id.Value)) continue;
-            var rows = VoceEpSchemaStorage.ReadVociAsVoceEP(element).Where(v => v.Variante == variante).ToList();
-            if (rows.Any(v => string.Equals(v.Codice, codice, StringComparison.Ordinal)))
-                otherElements.Add((element, rows));
+            var voci = VoceEpSchemaStorage.ReadVociAsVoceEP(element).Where(v => v.Variante == variante).ToList();
+            if (voci.Any(v => string.Equals(v.Codice, codice, StringComparison.Ordinal)))
+                otherElements.Add((element, voci));
         }
 
         return (selectionDuplicates, otherElements);

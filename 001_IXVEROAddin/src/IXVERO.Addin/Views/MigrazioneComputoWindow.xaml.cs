@@ -56,7 +56,7 @@ public partial class MigrazioneComputoWindow : Window
 
         try
         {
-            Mouse(true);
+            SetBusyCursor(true);
             _report = MigrazioneComputoService.Run(item.Doc, _target, opt);
         }
         catch (Exception ex)
@@ -67,7 +67,7 @@ public partial class MigrazioneComputoWindow : Window
         }
         finally
         {
-            Mouse(false);
+            SetBusyCursor(false);
         }
 
         ElencoLavorazioniWindow.Current?.MarkStale();
@@ -139,7 +139,7 @@ public partial class MigrazioneComputoWindow : Window
         return new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
     }
 
-    private void Mouse(bool busy)
+    private void SetBusyCursor(bool busy)
     {
         System.Windows.Input.Mouse.OverrideCursor = busy ? System.Windows.Input.Cursors.Wait : null;
     }

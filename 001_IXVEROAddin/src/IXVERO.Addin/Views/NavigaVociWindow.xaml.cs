@@ -159,12 +159,12 @@ public partial class NavigaVociWindow : Window
     }
 
     private void IsolaConButton_Click(object sender, RoutedEventArgs e) =>
-        IsolaConCriterioEseguito(NavigaVociRequestType.IsolaCon);
+        IsolaPerCriterioEseguito(NavigaVociRequestType.IsolaCon);
 
     private void IsolaSenzaButton_Click(object sender, RoutedEventArgs e) =>
-        IsolaConCriterioEseguito(NavigaVociRequestType.IsolaSenza);
+        IsolaPerCriterioEseguito(NavigaVociRequestType.IsolaSenza);
 
-    private void IsolaConCriterioEseguito(NavigaVociRequestType type)
+    private void IsolaPerCriterioEseguito(NavigaVociRequestType type)
     {
         var dlg = new ChoiceDialog(
             "In base a quale criterio vuoi isolare gli elementi, quando hanno piu' voci associate " +

@@ -30,7 +30,7 @@ public partial class QuantitaUmWindow : Window
         ("Valore manuale (uguale per ogni elemento)", QuantityBase.Manuale, 1.0, "", 1.0, ""),
     };
 
-    internal static string fq(double? v, string unit) => v.HasValue
+    internal static string FormatMisura(double? v, string unit) => v.HasValue
         ? (v.Value.ToString("0.####", CultureInfo.GetCultureInfo("it-IT")) + " " + unit) : "n.d.";
 
     /// <summary>La regola confermata (Salva); null se l'utente sceglie "Misura standard".</summary>
@@ -146,9 +146,9 @@ public partial class QuantitaUmWindow : Window
         var m = ElementMeasuresReader.Read(_doc, _reference, rule?.Base == QuantityBase.Parametro ? rule.ParamName : null,
                                            _voce.Lato, _voce.FaseId);
         MeasuresTextBlock.Text = $"{_reference.Category?.Name ?? "Elemento"} \"{_reference.Name}\"  (id {_reference.Id.Value})\n"
-            + $"Lunghezza {fq(m.LengthM, "m")}   ·   Altezza {fq(m.HeightM, "m")}   ·   Larghezza {fq(m.WidthM, "m")}\n"
-            + $"Area {fq(m.AreaM2, "mq")}   ·   Volume {fq(m.VolumeM3, "mc")}   ·   Sviluppo {fq(m.SviluppoM, "m")}"
-            + (needsParam ? $"\nParametro \"{ParamComboBox.Text.Trim()}\": " + fq(m.ParamValue, string.Empty) : string.Empty);
+            + $"Lunghezza {FormatMisura(m.LengthM, "m")}   ·   Altezza {FormatMisura(m.HeightM, "m")}   ·   Larghezza {FormatMisura(m.WidthM, "m")}\n"
+            + $"Area {FormatMisura(m.AreaM2, "mq")}   ·   Volume {FormatMisura(m.VolumeM3, "mc")}   ·   Sviluppo {FormatMisura(m.SviluppoM, "m")}"
+            + (needsParam ? $"\nParametro \"{ParamComboBox.Text.Trim()}\": " + FormatMisura(m.ParamValue, string.Empty) : string.Empty);
 
         if (rule == null) { PreviewTextBlock.Text = "Controlla i numeri inseriti (coefficienti e sfrido)."; return; }
         PreviewTextBlock.Text = rule.Describe(m, _voce.Um);
