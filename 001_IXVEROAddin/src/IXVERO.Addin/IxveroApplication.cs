@@ -9,9 +9,8 @@ using Autodesk.Revit.UI;
 namespace IXVERO.Addin
 {
     /// <summary>
-    /// Entry point della DLL: viene chiamato dalla classe di inizializzazione
-    /// registrata nel manifest .addin. Qui si costruisce il ribbon con il
-    /// tab IXVERO e i suoi pannelli, poi i comandi.
+    /// Entry point della DLL, la classe registrata nel manifest .addin.
+    /// Qui si costruisce il ribbon con il tab IXVERO e i suoi pannelli, poi i comandi.
     /// </summary>
     public class IxveroApplication : IExternalApplication
     {
@@ -192,7 +191,7 @@ namespace IXVERO.Addin
         }
 
         // Tiene allineata l'ultima selezione del modello alla finestra aperta
-        // "Elenco lavorazioni", così il pulsante "+ Seleziona Modello (N)" la
+        // "Elenco lavorazioni", così il filtro "Solo selezione nel modello" la
         // usa senza dover chiudere la finestra per riselezionare.
         private static void OnSelectionChanged(object sender,
             Autodesk.Revit.UI.Events.SelectionChangedEventArgs e)

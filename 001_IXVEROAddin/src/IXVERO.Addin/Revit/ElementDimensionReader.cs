@@ -36,7 +36,7 @@ namespace IXVERO.Addin.Revit
             return true;
         }
         /// <summary>
-        /// The element's own family type, preferred for launch-property fallbacks.
+        /// The element's own family type, where the readers fall back to type parameters.
         /// </summary>
         public static Element GetElementType(Document doc, Element element)
         {
