@@ -12,15 +12,15 @@ using IXVERO.Core.Trees;
 namespace IXVERO.Core.Computo;
 
 /// <summary>
-/// Fonde il VIRTUALE nel template PwComputoT del Prezzario: inietta giunzioni (PweElencoPrezzi)
-/// e lavorazioni (PweVociComputo) conservando ogni altro elemento del file.
+/// Scrive il computo nel template XPWE: inietta le voci di elenco prezzi (PweElencoPrezzi)
+/// e le lavorazioni (PweVociComputo) conservando ogni altro elemento del file.
 /// </summary>
 public static class ComputoXpweBuilder
 {
     private const string NullDate = "30/12/1899";
     private const string WbsRootCu = "{00000000-0000-0000-0000-000000000001}";
     private const string WbsUnassignedCu = "{00000000-0000-0000-0000-000000000002}";
-    /// <summary>ID base per nodi WBS/categoria generati (oltre gli ID giunzione reali).</summary>
+    /// <summary>ID base per nodi WBS/categoria generati (oltre gli ID reali).</summary>
     private const int GeneratedIdBase = 1000;
 
     /// <summary>

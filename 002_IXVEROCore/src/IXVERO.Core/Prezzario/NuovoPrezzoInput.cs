@@ -12,7 +12,7 @@ namespace IXVERO.Core.Prezzario
     /// </summary>
     public sealed class NuovoPrezzoInput
     {
-        /// <summary>Splitter dedicato voci personalizzate: filtro in combo + badge nel picker.</summary>
+        /// <summary>Prezzario dedicato alle voci personalizzate: filtro in combo + badge nel picker.</summary>
         public const string NomePrezzario = "Prezzi personalizzati";
 
         private const int MaxDesRidotta = 100;
@@ -29,7 +29,7 @@ namespace IXVERO.Core.Prezzario
 
         /// <summary>
         /// Valida l'input; in caso di esito positivo produce la voce personalizzata
-        /// (splitter <see cref="NomePrezzario"/>), altrimenti il messaggio da mostrare.
+        /// (prezzario <see cref="NomePrezzario"/>), altrimenti il messaggio da mostrare.
         /// </summary>
         public bool TryBuild(IEnumerable<string> existingCodici, out VoceEP voce, out string error)
         {
